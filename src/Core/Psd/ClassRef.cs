@@ -1,0 +1,3 @@
+namespace IxtaTor.Core.Psd;
+
+public sealed record ClassRef(string Name, string ClassId);
