@@ -10,6 +10,7 @@ using System;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
+using static IxtaTor.Core.Px;
 
 namespace IxtaTor.Core;
 
@@ -90,19 +91,5 @@ public sealed record LayerStyle
             }
         });
         return result;
-    }
-
-    // Source-over with an opacity multiplier.
-    static uint Over(uint dst, uint src, double amount)
-    {
-        // Example: an opaque src at amount 0.5 over an opaque dst gives sa = 0.5 and da = 0.5, so
-        // outA = 1 and each channel is the even mix of the two.
-        double sa = Px.A(src) / 255.0 * Math.Clamp(amount, 0.0, 1.0);
-        double da = Px.A(dst) / 255.0 * (1 - sa), outA = sa + da;
-        if (outA <= 0) return 0;
-        return Px.Pack((int)Math.Round(outA * 255),
-            (int)Math.Round((Px.R(src) * sa + Px.R(dst) * da) / outA),
-            (int)Math.Round((Px.G(src) * sa + Px.G(dst) * da) / outA),
-            (int)Math.Round((Px.B(src) * sa + Px.B(dst) * da) / outA));
     }
 }

@@ -81,7 +81,7 @@ namespace IxtaTor.Core
 
     // A layer group (Photoshop folder): name, visibility, opacity, blend key,
     // open state and its raw blocks.
-    public sealed record GroupInfo(string Name, bool Visible, double Opacity, string BlendKey, bool Open) { public List<PsdBlock> Blocks { get; init; } = new(); }
+    public sealed record GroupInfo(string Name, bool Visible = true, double Opacity = 1, string BlendKey = "pass", bool Open = true) { public List<PsdBlock> Blocks { get; init; } = new(); }
 
     // Document-wide blocks outside the layer records.
     public sealed class PsdDocData

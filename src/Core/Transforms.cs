@@ -59,7 +59,7 @@ public static class Transforms
     }
 
     /// <summary>Pad/crop with fill offset (ox,oy = where source lands in new canvas).</summary>
-    public static uint[] Canvas(uint[] src, int w, int h, int nw, int nh, int ox, int oy, uint fill)
+    public static uint[] Canvas(uint[] src, int w, int h, int nw, int nh, int ox, int oy, uint fill = 0)
     {
         var o = new uint[nw * nh];
         if (fill != 0) Array.Fill(o, fill);
