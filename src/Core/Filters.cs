@@ -166,7 +166,7 @@ public static class Filters
         return sz;
     }
 
-    private static void GaussPlane(float[] f, int w, int h, double radius)
+    internal static void GaussPlane(float[] f, int w, int h, double radius)
     {
         // Sigma is taken as half the radius, with a floor of 0.5. A radius of 10 gives sigma 5 and
         // the passes 4,4,5.
