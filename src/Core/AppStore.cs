@@ -134,6 +134,15 @@ public static class AppStore
         catch { }
     }
 
+    /// <summary>
+    /// Empties the recent list; cached thumbnails stay until AddRecent overwrites them.
+    /// </summary>
+    public static void ClearRecent()
+    {
+        try { File.WriteAllText(RecentFile, JsonSerializer.Serialize(new List<RecentItem>())); }
+        catch { }
+    }
+
     static string ThumbPath(string path)
     {
         // The cache name is the first 16 hex characters of the SHA-1 of the lowercased path, so
