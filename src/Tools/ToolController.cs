@@ -9,7 +9,6 @@
  * transform, crop, gradient, bucket, text and shapes are in ToolController.Edits.cs.
  */
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using IxtaTor.Core;
@@ -48,7 +47,7 @@ public sealed partial class ToolController
             if (_tool == value) return;
             // The old tool's work lands first; a crop box belongs to the crop tool and goes with it.
             FinishPending();
-            _crop = null;
+            if (_crop != null) { _crop = null; Canvas.InvalidateVisual(); }
             _tool = value;
             ToolChanged?.Invoke();
         }
