@@ -393,10 +393,11 @@ public sealed partial class ToolController
 
     // ---------------- shapes ----------------
 
-    // Fill in the foreground, stroke in the background; a line is all stroke, in the foreground.
-    (Brush? fill, Pen? pen) ShapePaint() => Tool == Tool.ShapeLine
-        ? (null, new Pen(new SolidColorBrush(host.Fg), StrokeWidth))
-        : (ShapeFill ? new SolidColorBrush(host.Fg) : null, ShapeStroke ? new Pen(new SolidColorBrush(host.Bg), StrokeWidth) : null);
+    // Fill in the foreground, stroke in the background, as the option bar says. A line has no
+    // fill and no toggles: it is always its stroke.
+    (Brush? fill, Pen? pen) ShapePaint() => (
+        ShapeFill && Tool != Tool.ShapeLine ? new SolidColorBrush(host.Fg) : null,
+        ShapeStroke || Tool == Tool.ShapeLine ? new Pen(new SolidColorBrush(host.Bg), StrokeWidth) : null);
 
     void DrawShape(Document d)
     {
