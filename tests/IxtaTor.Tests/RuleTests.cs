@@ -1,0 +1,152 @@
+/*
+ * The rules the jobs rest on, where a slip would break them: PSD blend keys both ways (foreign keys
+ * approximated and flagged), adjustment blocks encoded and decoded for every kind, mask grey levels
+ * and edge values, rect clipping and union with empty rects, the ends of Px.Over and Px.Lerp, and
+ * the document's canonical "no selection" with Reselect swapping the last two selections.
+ */
+using System.Windows;
+using System.Windows.Media;
+using IxtaTor.Core;
+using IxtaTor.Core.Psd;
+using Xunit;
+
+namespace IxtaTor.Tests;
+
+public class RuleTests
+{
+    [Fact]
+    public void EveryBlendModeRoundTripsThroughItsPsdKey()
+    {
+        foreach (var m in Enum.GetValues<BlendMode>())
+        {
+            var key = PsdFormat.ToKey(m);
+            Assert.Equal(4, key.Length);
+            Assert.Equal(m, PsdFormat.FromKey(key, out bool exact));
+            Assert.True(exact, key);
+        }
+    }
+
+    [Theory]
+    [InlineData("pass", BlendMode.Normal)]
+    [InlineData("diss", BlendMode.Normal)]
+    [InlineData("dkCl", BlendMode.Darken)]
+    [InlineData("lgCl", BlendMode.Lighten)]
+    [InlineData("hMix", BlendMode.VividLight)]
+    [InlineData("what", BlendMode.Normal)]
+    public void ForeignBlendKeysAreApproximatedAndFlagged(string key, BlendMode nearest)
+    {
+        Assert.Equal(nearest, PsdFormat.FromKey(key, out bool exact));
+        Assert.False(exact);
+    }
+
+    public static IEnumerable<object[]> AdjustKinds => AdjustmentSpec.Kinds.Append("huesat colorize").Select(k => new object[] { k });
+
+    [Theory]
+    [MemberData(nameof(AdjustKinds))]
+    public void AdjustmentBlocksDecodeToTheSpecTheyCameFrom(string kind)
+    {
+        var s = Sample(kind);
+        var blocks = PsdAdjust.Encode(s);
+        var main = blocks.First(b => PsdAdjust.Supported.Contains(b.Key));
+        var back = PsdAdjust.Decode(main.Key, main.Data, blocks)!;
+        Assert.Equal(s.Kind, back.Kind);
+        Assert.Equal(s.P.OrderBy(p => p.Key), back.P.OrderBy(p => p.Key));
+        Assert.Equal((s.C1, s.C2), (back.C1, back.C2));
+        Assert.Equal(s.Curve, back.Curve);
+    }
+
+    // Values away from the defaults, each exact in the block's own number format.
+    static AdjustmentSpec Sample(string kind) => kind switch
+    {
+        "brightness" => Spec(kind, ("b", 20), ("c", -15)),
+        "levels" => Spec(kind, ("ib", 10), ("iw", 240), ("g", 1.2), ("ob", 5), ("ow", 250)),
+        "curves" => new() { Kind = kind, Curve = new List<Point> { new(0, 0), new(64, 80), new(255, 255) } },
+        "exposure" => Spec(kind, ("e", 0.5), ("o", -0.02), ("g", 1.1)),
+        "vibrance" => Spec(kind, ("v", 30), ("s", -10)),
+        "huesat" => Spec(kind, ("h", 40), ("s", 20), ("l", -5), ("c", 0)),
+        "huesat colorize" => Spec("huesat", ("h", -40), ("s", 30), ("l", 10), ("c", 1)),
+        "colorbalance" => Spec(kind, ("r", 20), ("g", -10), ("b", 15), ("p", 0)),
+        "bw" => Spec(kind, ("r", 10), ("y", 20), ("g", 30), ("c", 40), ("b", 50), ("m", 60)),
+        "photofilter" => new() { Kind = kind, C1 = Color.FromRgb(0xEC, 0x8A, 0x00), P = AdjustmentSpec.D(("d", 40), ("l", 0)) },
+        "invert" => new() { Kind = kind },
+        "posterize" => Spec(kind, ("l", 4)),
+        "threshold" => Spec(kind, ("t", 100)),
+        "gradientmap" => new() { Kind = kind, C1 = Color.FromRgb(10, 20, 30), C2 = Color.FromRgb(200, 210, 220) },
+        _ => throw new ArgumentException("No sample for the adjustment kind " + kind),
+    };
+
+    static AdjustmentSpec Spec(string kind, params (string, double)[] p) => new() { Kind = kind, P = AdjustmentSpec.D(p) };
+
+    [Theory]
+    [InlineData((byte)0, 0xFF000000u)]
+    [InlineData((byte)128, 0xFF808080u)]
+    [InlineData((byte)255, 0xFFFFFFFFu)]
+    public void MaskGreyCarriesItsLevel(byte v, uint grey)
+    {
+        Assert.Equal(grey, Masks.Gray(v));
+        Assert.Equal(v, Masks.Value(grey));
+    }
+
+    [Fact]
+    public void MaskEdgeValueIsTheCommonestGreyOnTheOuterRing()
+    {
+        // A hidden top row against a half-grey rest: the ring holds six 0s and eight 128s, and the
+        // interior 255s are not on it.
+        uint[] m = new[] { 0, 0, 0, 0, 128, 255, 255, 128, 128, 128, 128, 128 }.Select(v => Masks.Gray((byte)v)).ToArray();
+        Assert.Equal(128, Masks.EdgeValue(m, 4, 3));
+        Assert.Equal(255, Masks.EdgeValue(Array.Empty<uint>(), 0, 0));
+    }
+
+    [Theory]
+    [InlineData(-2, -2, 5, 5, 0, 0, 3, 3)]
+    [InlineData(8, 8, 5, 5, 8, 8, 2, 2)]
+    [InlineData(20, 0, 5, 5, 0, 0, 0, 0)]   // off the canvas: empty
+    [InlineData(3, 3, 0, 4, 0, 0, 0, 0)]    // no width: empty
+    public void ClipKeepsThePartOnTheCanvas(int x, int y, int w, int h, int ex, int ey, int ew, int eh)
+        => Assert.Equal(new Int32Rect(ex, ey, ew, eh), RectUtil.Clip(new Int32Rect(x, y, w, h), 10, 10));
+
+    [Theory]
+    [InlineData(0, 0, 0, 0, 2, 3, 4, 5, 2, 3, 4, 5)]
+    [InlineData(2, 3, 4, 5, 0, 0, 0, 0, 2, 3, 4, 5)]
+    [InlineData(9, 9, 0, 3, 2, 3, 4, 5, 2, 3, 4, 5)]   // no width counts as empty wherever it lies
+    [InlineData(0, 0, 2, 2, 5, 6, 1, 1, 0, 0, 6, 7)]
+    public void UnionSkipsEmptyRects(int ax, int ay, int aw, int ah, int bx, int by, int bw, int bh, int ex, int ey, int ew, int eh)
+        => Assert.Equal(new Int32Rect(ex, ey, ew, eh), RectUtil.Union(new Int32Rect(ax, ay, aw, ah), new Int32Rect(bx, by, bw, bh)));
+
+    [Theory]
+    [InlineData(0xFF102030u, 0x80405060u, 0.0, 0xFF102030u)]   // no amount leaves dst
+    [InlineData(0xFF102030u, 0xFF405060u, 1.0, 0xFF405060u)]   // an opaque source replaces it
+    [InlineData(0xFF102030u, 0xFF405060u, 2.0, 0xFF405060u)]   // the amount stops at 1
+    [InlineData(0x00000000u, 0x80FF0000u, 1.0, 0x80FF0000u)]   // over nothing the source stays as it is
+    [InlineData(0x00000000u, 0x00000000u, 1.0, 0x00000000u)]   // nothing over nothing
+    [InlineData(0xFF000000u, 0xFFFFFFFFu, 0.5, 0xFF808080u)]   // half an opaque source: the even mix
+    public void OverMixesBySourceAlphaAndAmount(uint dst, uint src, double amount, uint expected)
+        => Assert.Equal(expected, Px.Over(dst, src, amount));
+
+    [Theory]
+    [InlineData(0x10203040u, 0xF0E0D0C0u, 0f, 0x10203040u)]
+    [InlineData(0x10203040u, 0xF0E0D0C0u, 1f, 0xF0E0D0C0u)]
+    [InlineData(0x00000000u, 0xFFFFFFFFu, 0.5f, 0x80808080u)]   // alpha mixes too
+    public void LerpRunsFromAToB(uint a, uint b, float t, uint expected)
+        => Assert.Equal(expected, Px.Lerp(a, b, t));
+
+    [Fact]
+    public void EmptySelectionIsNullAndReselectSwapsTheLastTwo() => Sta.Run(() =>
+    {
+        var d = Make.Doc(4, 4, 0xFFFFFFFF);
+        var a = SelectionOps.Rect(4, 4, new Int32Rect(0, 0, 2, 2));
+        var b = SelectionOps.Rect(4, 4, new Int32Rect(2, 2, 2, 2));
+        d.SetSelection(new byte[16]);
+        Assert.Null(d.Selection);
+        Assert.False(d.Reselect());
+        d.SetSelection(a);
+        d.SetSelection(b);
+        Assert.True(d.Reselect());
+        Assert.Same(a, d.Selection);
+        Assert.True(d.Reselect());
+        Assert.Same(b, d.Selection);
+        d.SetSize(4, 4);
+        Assert.False(d.Reselect());   // a resize forgets the last selection
+        Assert.Throws<ArgumentException>(() => d.SetSelection(new byte[15]));
+    });
+}
