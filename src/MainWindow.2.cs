@@ -62,6 +62,47 @@ namespace IxtaTor
         /// The radius is passed as a fractional pixel value from 0.5 to 250, not rounded.
         /// </summary>
         void FGaussian() => Dlg("Gaussian Blur", null, new[] { AdjustParam.S("r", "Radius", 0.5, 250, 6, 1, "px") }, (c, p, w, h) => Filters.GaussianBlur(p, w, h, c["r"]));
+        void FBox() => Dlg("Box Blur", null, new[] { AdjustParam.S("r", "Radius", 1, 100, 4, 0, "px") }, (c, p, w, h) => Filters.BoxBlur(p, w, h, (int)c["r"]));
+        void FMotion() => Dlg("Motion Blur", null, new[] { AdjustParam.S("a", "Angle", -180, 180, 30, 0, "°"), AdjustParam.S("d", "Distance", 1, 200, 10, 0, "px") },
+            (c, p, w, h) => Filters.MotionBlur(p, w, h, c["a"], (int)c["d"]));
+        /// <summary>
+        /// Radial and zoom blur share RadialBlur: the flag picks a spin around the centre or a
+        /// zoom toward it.
+        /// </summary>
+        void FRadial() => Dlg("Radial Blur", "Spin around the centre", new[] { AdjustParam.S("a", "Amount", 1, 100, 20, 0) }, (c, p, w, h) => Filters.RadialBlur(p, w, h, c["a"], false));
+        void FZoom() => Dlg("Zoom Blur", "Zoom toward the centre", new[] { AdjustParam.S("a", "Amount", 1, 100, 20, 0) }, (c, p, w, h) => Filters.RadialBlur(p, w, h, c["a"], true));
+        void FTilt() => Dlg("Tilt-Shift", "A sharp horizontal band, blurred above and below",
+            new[] { AdjustParam.S("r", "Blur radius", 1, 100, 10, 0, "px"), AdjustParam.S("f", "Focus position", 0, 100, 50, 0, "%"), AdjustParam.S("b", "Focus band", 1, 100, 20, 0, "%") },
+            (c, p, w, h) => Filters.TiltShift(p, w, h, c["r"], c["f"], c["b"]));
+        void FSharpen() => LayerOp("Sharpen", (p, w, h) => Filters.Sharpen(p, w, h));
+        void FUnsharp() => Dlg("Unsharp Mask", null,
+            new[] { AdjustParam.S("a", "Amount", 1, 500, 100, 0, "%"), AdjustParam.S("r", "Radius", 0.1, 100, 2, 1, "px"), AdjustParam.S("t", "Threshold", 0, 255, 1, 0) },
+            (c, p, w, h) => Filters.UnsharpMask(p, w, h, c["a"], c["r"], (int)c["t"]));
+        void FAddNoise() => Dlg("Add Noise", null,
+            new[] { AdjustParam.S("a", "Amount", 1, 100, 10, 0, "%"), AdjustParam.C("m", "Monochromatic", true), AdjustParam.C("g", "Gaussian", true) },
+            (c, p, w, h) => Filters.AddNoise(p, w, h, c["a"], c.B("m"), c.B("g")));
+        void FMedian() => Dlg("Reduce Noise", "Median of each pixel's neighbourhood", new[] { AdjustParam.S("r", "Radius", 1, 20, 2, 0, "px") }, (c, p, w, h) => Filters.Median(p, w, h, (int)c["r"]));
+        void FOil() => Dlg("Oil Paint", null, new[] { AdjustParam.S("r", "Radius", 1, 12, 4, 0, "px") }, (c, p, w, h) => Filters.OilPaint(p, w, h, (int)c["r"]));
+        void FGlow() => Dlg("Glow", null, new[] { AdjustParam.S("r", "Radius", 1, 100, 10, 0, "px"), AdjustParam.S("s", "Strength", 1, 100, 40, 0, "%") },
+            (c, p, w, h) => Filters.Glow(p, w, h, c["r"], c["s"]));
+        /// <summary>
+        /// A negative amount lightens the edges toward white instead of darkening them.
+        /// </summary>
+        void FVignette() => Dlg("Vignette", null,
+            new[] { AdjustParam.S("a", "Amount", -100, 100, 50, 0, "%"), AdjustParam.S("s", "Size", 0, 100, 40, 0, "%"), AdjustParam.S("f", "Softness", 0, 100, 60, 0, "%") },
+            (c, p, w, h) => Filters.Vignette(p, w, h, c["a"], c["s"], c["f"]));
+        void FPixelate() => Dlg("Pixelate", null, new[] { AdjustParam.S("c", "Cell size", 2, 200, 10, 0, "px") }, (c, p, w, h) => Filters.Pixelate(p, w, h, (int)c["c"]));
+        // Twirl, Pinch / Bulge and Wave read each slider from the dictionary by the key given in
+        // AdjustParam.S.
+        void FTwirl() => Dlg("Twirl", null, [AdjustParam.S("a", "Angle", -720, 720, 180, 0, "°")],
+            (c, p, w, h) => Filters.Twirl(p, w, h, c["a"]));
+        void FPinch() => Dlg("Pinch / Bulge", "Negative pinches, positive bulges", [AdjustParam.S("a", "Amount", -100, 100, 50, 0, "%")],
+            (c, p, w, h) => Filters.Bulge(p, w, h, c["a"]));
+        void FWave() => Dlg("Wave", null, [AdjustParam.S("a", "Amplitude", 1, 100, 10, 0, "px"), AdjustParam.S("l", "Wavelength", 4, 600, 80, 0, "px")],
+            (c, p, w, h) => Filters.Wave(p, w, h, c["a"], c["l"]));
+        // The cloud scale is a sixth of the longer side, so a 1200 x 800 image passes 200; the
+        // current tick count goes in as the last argument, so it differs between invocations.
+        void FClouds() => LayerOp("Clouds", (p, w, h) => Filters.Clouds(w, h, _fg, _bg, Math.Max(w, h) / 6.0, Environment.TickCount), "◑");
 
         void AutoEnhance()
         {
@@ -476,21 +517,14 @@ namespace IxtaTor
             if (!int.TryParse(SkyDialog.Prompt(this, "Stroke selection", "Width (px) — uses the foreground color", "4"), out int wdt) || wdt <= 0) return;
             Ctl.FinishPending();
             var l = d.ActiveLayer!;
-            var sel = d.Selection!;
-            // The stroke is the band between the selection grown by half the width and shrunk by
-            // the rest. Width 5 grows by 2 and shrinks by 3. Width 1 gives 1 and 1 because of
-            // `Math.Max`, so the band is 2 pixels wide.
-            var outer = SelectionOps.Grow(sel, d.Width, d.Height, Math.Max(1, wdt / 2));
-            var inner = SelectionOps.Grow(sel, d.Width, d.Height, -Math.Max(1, wdt - wdt / 2));
+            var band = SelectionBand(d.Selection!, d.Width, d.Height, wdt);
             uint col = Px.FromColor(_fg);
             var st = d.Capture();
             var px = l.Pixels;
             var o = new uint[px.Length];
             Parallel.For(0, o.Length, i =>
             {
-                // When shrinking returns `null`, the whole grown area is stroked. Otherwise,
-                // coverage is the outer mask minus the inner one, clamped at 0.
-                int m = inner == null ? outer[i] : Math.Max(0, outer[i] - inner[i]);
+                int m = band[i];
                 // Paints the foreground over the existing pixel with coverage m/255. Pixels with
                 // zero coverage are copied untouched.
                 o[i] = m == 0 ? px[i] : Px.Over(px[i], col, m / 255f);
@@ -498,6 +532,24 @@ namespace IxtaTor
             l.SetPixels(o, d.Width, d.Height);
             Finish(d, l);
             d.Record("Stroke", st, "▢");
+        }
+
+        /// <summary>
+        /// The band along the selection's edge that Stroke paints and Select ▸ Border selects:
+        /// the selection grown by half the width minus the selection shrunk by the rest. Width 5
+        /// grows by 2 and shrinks by 3. Width 1 gives 1 and 1 because of `Math.Max`, so the band
+        /// is 2 pixels wide.
+        /// </summary>
+        static byte[] SelectionBand(byte[] sel, int w, int h, int width)
+        {
+            var outer = SelectionOps.Grow(sel, w, h, Math.Max(1, width / 2))!;
+            var inner = SelectionOps.Grow(sel, w, h, -Math.Max(1, width - width / 2));
+            // When shrinking returns `null`, the whole grown area is the band. Otherwise, coverage
+            // is the outer mask minus the inner one, clamped at 0.
+            if (inner == null) return outer;
+            var band = new byte[outer.Length];
+            for (int i = 0; i < band.Length; i++) band[i] = (byte)Math.Max(0, outer[i] - inner[i]);
+            return band;
         }
 
         /// <summary>
@@ -530,7 +582,7 @@ namespace IxtaTor
             if (!RequireDoc()) return;
             var r = ImageSizeDialog.Show(this, _active!.Width, _active.Height, "Image size", "Resample every layer");
             if (r == null) return;
-            int nw = r.Value.w, nh = r.Value.h;
+            int nw = r.Value.W, nh = r.Value.H;
             DocOp("Image Size", d =>
             {
                 // Each layer is resampled from the current size to `nw`×`nh` before `SetSize`
@@ -547,7 +599,7 @@ namespace IxtaTor
             if (!RequireDoc()) return;
             var r = CanvasSizeDialog.Show(this, _active!.Width, _active.Height);
             if (r == null) return;
-            int nw = r.Value.nw, nh = r.Value.nh, ax = r.Value.ax, ay = r.Value.ay, fill = r.Value.fill;
+            int nw = r.Value.W, nh = r.Value.H, ax = r.Value.AX, ay = r.Value.AY, fill = r.Value.Fill;
             DocOp("Canvas Size", d =>
             {
                 // The anchor values 0, 1 and 2 give offsets of 0, half and all of the size change.
@@ -627,6 +679,9 @@ namespace IxtaTor
                 d.SetSelection(null);
             });
         }
+
+        /// <summary>The crop tool's commit.</summary>
+        public void CropTo(Int32Rect r) => CropToRect("Crop", r);
 
         void CropToSelection()
         {

@@ -172,7 +172,8 @@ public partial class MainWindow : Window, IEditorHost
             Margin = new Thickness(4, 0, 4, 0), VerticalAlignment = VerticalAlignment.Center });
         // Clearing first means repeated rebuilds replace the buttons instead of adding more.
         TaskBarStack.Children.Clear();
-        if (_active == null) { TaskBar.Visibility = Visibility.Collapsed; return; }
+        // The View menu's task-bar toggle hides it as well.
+        if (_active == null || _taskBarHidden) { TaskBar.Visibility = Visibility.Collapsed; return; }
         TaskBar.Visibility = Visibility.Visible;
         if (_active.HasSelection)
         {   // selection actions while a selection lives (crops affect the whole image with none)
@@ -197,7 +198,8 @@ public partial class MainWindow : Window, IEditorHost
         {
             // `lm` never receives a `disabled` argument from these calls, so every task button is
             // built with `disabled` false.
-            var btn = TaskBtn(key, label, null, act, disabled); // 'key → glyph or inline SVG (Vec rule)
+            var btn = TaskBtn(key, label, act!);
+            btn.IsEnabled = !disabled;
             // Intent verbs take the intent button style.
             if (intent) btn.Style = UIx.R<Style>("IntentBtn");
             TaskBarStack.Children.Add(btn);

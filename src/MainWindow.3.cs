@@ -566,11 +566,11 @@ public partial class MainWindow : Window, IEditorHost
         else
         {
             doc.Record("New " + spec.Title + " Layer", before, "◑");
-            EditAdjustmentLayer(layer);                    // Photoshop opens the dialog for the new layer
+            EditAdjustmentLayer(layer, true);              // Photoshop opens the dialog for the new layer
         }
     }
 
-    private void EditAdjustmentLayer(Layer? l)
+    private void EditAdjustmentLayer(Layer? l, bool isNew = false)
     {
         if (l?.Adjustment is null || _active is null)
         {
@@ -586,9 +586,10 @@ public partial class MainWindow : Window, IEditorHost
         Ctl.FinishPending();
         var spec = l.Adjustment;
         // The dialog receives the parameter list and a builder that turns control values `c` back
-        // into a spec using the current colours. The curve points are passed as a copied list.
+        // into a spec using the current colours. The curve points are passed as a copied list, and
+        // isNew tells the dialog whether it creates the layer or edits it.
         AdjustDialog.ShowLayer(this, _active, l, null,
-            AdjustCatalog.Params(spec), c => AdjustCatalog.Build(spec, c, _fg, _bg), spec.Curve?.ToList());
+            AdjustCatalog.Params(spec), c => AdjustCatalog.Build(spec, c, _fg, _bg), spec.Curve?.ToList(), isNew);
         // Refreshes the layer selection after the dialog closes, since the dialog may have changed
         // the layer.
         SyncLayerSelection();

@@ -20,6 +20,13 @@ namespace IxtaTor;
 
 public partial class MainWindow : IEditorHost
 {
+    /// <summary>
+    /// Turns an adjustment layer's icon key into the icon its row in the layers panel shows. The
+    /// row template binds Layer.AdjustIcon through it, because Ico.Kind is a plain property that a
+    /// binding cannot set.
+    /// </summary>
+    public static readonly FuncConverter IconOf = new(k => k is string s ? new Ico(s, 18) : null);
+
     // ---- panel build & wiring ---------------------------------------------
     private void BuildPanels()
     {

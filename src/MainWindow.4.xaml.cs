@@ -1,7 +1,7 @@
 /*
- * Builds the window's command buttons and holds its preset colours. lm adds a ghost-styled button
- * with an icon and a label to the task bar. lt returns a Secondary- or Primary-styled button for
- * the caller to place. Both put the icon and text in a horizontal panel and make Click run the
+ * Builds the window's command buttons and holds its preset colours. TaskBtn returns a ghost-styled
+ * button with an icon and a label for the task bar. Btn returns a Secondary- or Primary-styled
+ * button for the caller to place. Both put the icon and text in a horizontal panel and make Click run the
  * given action.
  */
 using Microsoft.Win32;
@@ -21,7 +21,7 @@ namespace IxtaTor;
 public partial class MainWindow : Window, IEditorHost
 {
     // ════════════════════════════ MENUS ══════════════════════════════════
-    void lm(string icon, string text, Action a, bool accent = false)
+    Button TaskBtn(string icon, string text, Action a, bool accent = false)
     {
         var sp = new StackPanel { Orientation = Orientation.Horizontal };
         sp.Children.Add(new Ico(icon, 15)
@@ -35,9 +35,9 @@ public partial class MainWindow : Window, IEditorHost
         sp.Children.Add(new TextBlock { Text = text, FontSize = 12 });
         var b = new Button { Content = sp, Style = UIx.R<Style>("Ghost"), Padding = new Thickness(11, 7, 12, 7) };
         b.Click += (_, _) => a();
-        TaskBarStack.Children.Add(b);
+        return b;
     }
-    internal static Button lt(string? text, string? icon, Action a, bool primary = false)
+    internal static Button Btn(string? text, string? icon, Action a, bool primary = false)
     {
         var sp = new StackPanel { Orientation = Orientation.Horizontal };
         if (icon != null)

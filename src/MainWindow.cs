@@ -52,7 +52,7 @@ public partial class MainWindow : Window, IEditorHost
     private bool _editingBg;
     private readonly DispatcherTimer _thumbTimer;
     private readonly DispatcherTimer _toastTimer;
-    private bool _panelsHidden;
+    private bool _panelsHidden, _taskBarHidden;
 
     /// <summary>
     /// Shorthand that keeps each menu table entry to one call; the gesture and icon arguments are
@@ -104,21 +104,20 @@ public partial class MainWindow : Window, IEditorHost
         // Placeholder so WPF treats the item as a submenu and raises SubmenuOpened; without any
         // child the item would act as a leaf.
         recent.Items.Add(new MenuItem { Header = "(empty)", IsEnabled = false });
-        // Rebuilt on every opening, so the list always reflects AppStore.RecentFiles at that
+        // Rebuilt on every opening, so the list always reflects AppStore.GetRecent() at that
         // moment rather than when the menu was built.
         recent.SubmenuOpened += (_, _) =>
         {
             recent.Items.Clear();
-            var list = AppStore.RecentFiles;
+            var list = AppStore.GetRecent().Select(r => r.Path!).ToList();
             // An empty list shows a disabled placeholder, but the separator and Clear list are
             // still appended below it.
             if (list.Count == 0) recent.Items.Add(new MenuItem { Header = "(empty)", IsEnabled = false });
             foreach (var p in list)
             {
                 var path = p;
-                // The header shows only the file name, while the click loads the full stored path
-                // as a one-element array.
-                recent.Items.Add(M(System.IO.Path.GetFileName(p), () => LoadFilesRaw(new[] { path })));
+                // The header shows only the file name, while the click opens the full stored path.
+                recent.Items.Add(M(System.IO.Path.GetFileName(p), () => OpenPath(path)));
             }
             recent.Items.Add(S());
             // After the store is cleared, the entire menu bar is rebuilt so the Open recent item
@@ -133,11 +132,11 @@ public partial class MainWindow : Window, IEditorHost
             recent,
             M("Place image…", PlaceImage, icon: "image"),
             S(),
-            M("Save", () => SaveDoc(), "Ctrl+S", "save"),
-            M("Save as…", () => SaveDoc(true), "Ctrl+Shift+S"),
+            M("Save", () => SaveDoc(_active), "Ctrl+S", "save"),
+            M("Save as…", () => SaveDoc(_active, true), "Ctrl+Shift+S"),
             M("Export…", ExportDoc, "Ctrl+Alt+E", "export"),
             S(),
-            M("Close", CloseDoc, "Ctrl+W", "close"),
+            M("Close", () => CloseDoc(_active), "Ctrl+W", "close"),
             M("Close all", () => { _active = null; ShowHome(); }),
             S(),
             M("Photoshop compatibility…", ShowPsdInfo, icon: "info"),
@@ -152,25 +151,25 @@ public partial class MainWindow : Window, IEditorHost
             M("Redo", Redo, "Ctrl+Shift+Z", "redo"),
             S(),
             M("Cut", Cut, "Ctrl+X"),
-            M("Copy", Copy, "Ctrl+C", "duplicate"),
-            M("Copy merged", () => CopyMergedToClipboard(), "Ctrl+Shift+C"),
+            M("Copy", () => Copy(false), "Ctrl+C", "duplicate"),
+            M("Copy merged", () => Copy(true), "Ctrl+Shift+C"),
             M("Paste", Paste, "Ctrl+V", "paste"),
             M("Clear", ClearSelection, "Delete", "eraser"),
             S(),
-            M("Fill with foreground", () => FillSelection(false), "Alt+Backspace", "bucket"),
-            M("Fill with background", () => FillSelection(true), "Ctrl+Backspace"),
+            M("Fill with foreground", () => FillSelection(true), "Alt+Backspace", "bucket"),
+            M("Fill with background", () => FillSelection(false), "Ctrl+Backspace"),
             M("Stroke selection", StrokeSelection, icon: "marquee"),
             M("Content-Aware Fill", ContentAwareFill, "Shift+F5", "contentaware"),
             S(),
-            M("Free transform", () => Ctl.BeginTransform(), "Ctrl+T", "transform"),
+            M("Free transform", () => Ctl.BeginFreeTransform(), "Ctrl+T", "transform"),
             M("Flip layer horizontal", () => Ctl.FlipTransform(true), icon: "fliph"),
             M("Flip layer vertical", () => Ctl.FlipTransform(false), icon: "flipv")));
 
         // Entries ending in an ellipsis open a parameter dialog through Dlg; Invert, Desaturate
         // and the Auto entries run QuickAdjust immediately on the active layer, limited to the
-        // selection. RotateImage takes clockwise quarter turns: 1 is 90° clockwise, 2 is 180° and
-        // 3 is 90° counter-clockwise. FlipImage's flag is true for vertical, which is the opposite
-        // of FlipTransform in the Edit menu, where true is horizontal.
+        // selection. RotateCanvas takes 1 for 90° clockwise, 2 for 180° and -1 for 90°
+        // counter-clockwise. FlipCanvas's flag is true for horizontal, as with FlipTransform in the
+        // Edit menu.
         MainMenu.Items.Add(Sub("Image", null,
             Sub("Adjustments", "sliders",
                 M("Brightness / Contrast…", AdjBrightness, icon: "brightness"),
@@ -202,26 +201,26 @@ public partial class MainWindow : Window, IEditorHost
             M("Image size…", ImageSize, "Ctrl+Alt+I", "fit"),
             M("Canvas size…", CanvasSize, "Ctrl+Alt+C", "selectall"),
             Sub("Rotate & flip", "rotate",
-                M("Rotate 90° clockwise", () => RotateImage(1), icon: "rotate"),
-                M("Rotate 90° counter-clockwise", () => RotateImage(3), icon: "rotate-left"),
-                M("Rotate 180°", () => RotateImage(2)),
+                M("Rotate 90° clockwise", () => RotateCanvas(1), icon: "rotate"),
+                M("Rotate 90° counter-clockwise", () => RotateCanvas(-1), icon: "rotate-left"),
+                M("Rotate 180°", () => RotateCanvas(2)),
                 S(),
-                M("Flip canvas horizontal", () => FlipImage(false), icon: "fliph"),
-                M("Flip canvas vertical", () => FlipImage(true), icon: "flipv")),
+                M("Flip canvas horizontal", () => FlipCanvas(true), icon: "fliph"),
+                M("Flip canvas vertical", () => FlipCanvas(false), icon: "flipv")),
             S(),
             M("Crop to selection", CropToSelection, icon: "crop"),
             M("Trim transparent pixels", Trim),
             M("Flatten image", FlattenImage, icon: "layers")));
 
-        // Layer commands that change the stack record history themselves, through Commit or
-        // Record, before UpdateTitle refreshes the window.
+        // Layer commands that change the stack record history themselves through Record; the
+        // history change then refreshes the title.
         MainMenu.Items.Add(Sub("Layer", null,
             M("New layer", NewLayer, "Ctrl+Shift+N", "plus"),
             AdjMenu(),
             M("Duplicate layer", DuplicateLayer, icon: "duplicate"),
             M("Layer style…", EditLayerStyle),
             M("Delete layer", DeleteLayer, icon: "trash"),
-            M("Rename layer…", RenameLayer, icon: "text"),
+            M("Rename layer…", () => { if (ActiveLayerOrToast() is { } l) RenameLayer(l); }, icon: "text"),
             S(),
             M("New layer via copy", LayerViaCopy, "Ctrl+J"),
             M("New layer via cut", LayerViaCut, "Ctrl+Shift+J"),
@@ -230,38 +229,27 @@ public partial class MainWindow : Window, IEditorHost
             M("Merge visible", MergeVisible, "Ctrl+Shift+E"),
             M("Flatten image", FlattenImage),
             S(),
-            M("Bring forward", () => _ = _active?.MoveLayer(1), icon: "up"),
-            M("Send backward", () => _ = _active?.MoveLayer(-1), icon: "down"),
-            M("Bring to front", () => { if (_active?.MoveLayerToEnd(true) == true) { _active.Commit("Bring to front"); UpdateTitle(); } }),
-            M("Send to back", () => { if (_active?.MoveLayerToEnd(false) == true) { _active.Commit("Send to back"); UpdateTitle(); } }),
+            // A negative MoveLayer direction moves toward the front of the stack.
+            M("Bring forward", () => MoveLayer(-1), icon: "up"),
+            M("Send backward", () => MoveLayer(1), icon: "down"),
+            M("Bring to front", () => MoveLayerTo(true)),
+            M("Send to back", () => MoveLayerTo(false)),
             S(),
-            M("Lock / unlock", () =>
-            {
-                // The state is captured before Locked is flipped, so undo restores the earlier
-                // value. The history label comes from the current state, so a locked layer records
-                // "Unlock".
-                if (_active is { } d && ActiveLayer() is { } l)
-                { d.Record(l.Locked ? "Unlock" : "Lock", d.Capture(), "lock"); l.Locked = !l.Locked; UpdateTitle(); }
-            }, icon: "lock"),
-            M("Show / hide", () =>
-            {
-                // Same capture-then-toggle order as lock; a visible layer records "Hide layer"
-                // before Visible becomes false.
-                if (_active is { } d && ActiveLayer() is { } l)
-                { d.Record(l.Visible ? "Hide layer" : "Show layer", d.Capture(), "eye"); l.Visible = !l.Visible; UpdateTitle(); }
-            }, icon: "eye"),
+            // The same toggles as the layer row's padlock and eye, on the active layer.
+            M("Lock / unlock", () => { if (ActiveLayerOrToast() is { } l) ToggleLock(l); }, icon: "lock"),
+            M("Show / hide", () => { if (ActiveLayerOrToast() is { } l) ToggleVisible(l); }, icon: "eye"),
             S(),
             Sub("Layer mask", "mask",
-                M("Reveal all", () => LayerMask(false), icon: "mask"),
-                M("Hide all", () => LayerMask(true)),
-                M("From selection", MaskFromSelection, icon: "selectall"),
+                M("Reveal all", () => AddMask(0), icon: "mask"),
+                M("Hide all", () => AddMask(1)),
+                M("From selection", () => AddMask(2), icon: "selectall"),
                 S(),
                 M("Disable / enable", ToggleMaskEnabled, "Shift+click mask"),
                 M("Invert mask", InvertMask, icon: "invert"),
                 M("Load as selection", MaskToSelection),
                 S(),
-                M("Apply mask", ApplyLayerMask, icon: "check"),
-                M("Delete mask", DeleteLayerMask, icon: "trash")),
+                M("Apply mask", () => DeleteMask(true), icon: "check"),
+                M("Delete mask", () => DeleteMask(false), icon: "trash")),
             M("Create / release clipping mask", ToggleClipping, "Ctrl+Alt+G", "clip"),
             Sub("Group", "folder-group",
                 M("Put in new group", GroupActiveLayer, "Ctrl+G", "folder-group"),
@@ -269,26 +257,25 @@ public partial class MainWindow : Window, IEditorHost
                 M("Show / hide group", ToggleGroupVisibility, icon: "eye")),
             M("Rasterize layer", RasterizeLayer, icon: "image")));
 
-        // Each modifier passes SelectionMod a function of the amount t that reads _active's
-        // selection and size only when it runs, so the current document is used.
+        // Each modifier hands ModifySelection a function of the selection, its size and the amount
+        // t the user enters; ModifySelection reads them from the current document when it runs.
         MainMenu.Items.Add(Sub("Select", null,
             M("All", SelectAll, "Ctrl+A", "selectall"),
-            M("Deselect", Deselect, "Ctrl+D", "deselect"),
+            M("Deselect", Ctl.Deselect, "Ctrl+D", "deselect"),
             M("Inverse", InvertSelection, "Ctrl+Shift+I", "invert"),
             M("Reselect", Reselect, "Ctrl+Shift+D"),
             S(),
-            M("Select layer pixels", () => LoadSelectionFrom(l => true)),
+            M("Select layer pixels", () => { if (ActiveLayerOrToast() is { } l) SelectLayerPixels(l); }),
             M("Select by foreground color", SelectByColor, icon: "wand"),
             S(),
-            M("Smooth…", () => SelectionMod("Smooth", t => SelectionOps.Smooth(_active.Selection, _active.Width, _active.Height, t))),
-            M("Border…", () => SelectionMod("Border", t => SelectionOps.Border(_active.Selection, _active.Width, _active.Height, t))),
-            M("Feather…", () => SelectionMod("Feather", t => SelectionOps.Feather(_active.Selection, _active.Width, _active.Height, t))),
-            M("Expand…", () => SelectionMod("Expand", t => SelectionOps.Expand(_active.Selection, _active.Width, _active.Height, t))),
-            M("Contract…", () => SelectionMod("Contract", t => SelectionOps.Contract(_active.Selection, _active.Width, _active.Height, t)))));
+            M("Smooth…", () => ModifySelection("Smooth", "Radius (px)", 2, (sel, w, h, t) => SelectionOps.Smooth(sel, w, h, t))),
+            M("Border…", () => ModifySelection("Border", "Width (px)", 4, SelectionBand)),
+            M("Feather…", () => ModifySelection("Feather", "Radius (px)", 4, (sel, w, h, t) => SelectionOps.Feather(sel, w, h, t))),
+            M("Expand…", () => ModifySelection("Expand", "By (px)", 4, (sel, w, h, t) => SelectionOps.Grow(sel, w, h, t))),
+            M("Contract…", () => ModifySelection("Contract", "By (px)", 4, (sel, w, h, t) => SelectionOps.Grow(sel, w, h, -t)))));
 
-        // Emboss and Find edges do not go through LayerOp. They take the full document snapshot
-        // and pass the result with its history name to Publish. The null-conditional skips both
-        // when no document is open.
+        // Entries without an ellipsis (Sharpen, Emboss, Find edges, Clouds) run at once through
+        // LayerOp on the active layer; the others open their parameter dialog.
         MainMenu.Items.Add(Sub("Filter", null,
             Sub("Blur", "blur",
                 M("Gaussian blur…", FGaussian),
@@ -308,8 +295,8 @@ public partial class MainWindow : Window, IEditorHost
                 M("Glow…", FGlow),
                 M("Vignette…", FVignette),
                 M("Pixelate…", FPixelate),
-                M("Emboss…", () => _active?.Publish(Distortions.Emboss(_active.SnapshotFull(), _active.Width, _active.Height), "Emboss")),
-                M("Find edges", () => _active?.Publish(Distortions.FindEdges(_active.SnapshotFull(), _active.Width, _active.Height), "Find edges"))),
+                M("Emboss", () => LayerOp("Emboss", (p, w, h) => Filters.Emboss(p, w, h, 135, 150))),
+                M("Find edges", () => LayerOp("Find Edges", (p, w, h) => Filters.FindEdges(p, w, h, true)))),
             Sub("Distort", "rotate",
                 M("Twirl…", FTwirl),
                 M("Pinch / Bulge…", FPinch),
@@ -323,18 +310,18 @@ public partial class MainWindow : Window, IEditorHost
         // Zoom in multiplies by 1.25 and Zoom out by its reciprocal, so one step each way returns
         // to the same scale, for example 100% to 125% and back to 100%.
         MainMenu.Items.Add(Sub("View", null,
-            M("Zoom in", () => Canvas.ZoomBy(1.25), "Ctrl++", "plus"),
-            M("Zoom out", () => Canvas.ZoomBy(1 / 1.25), "Ctrl+-", "minus"),
+            M("Zoom in", () => Canvas.ZoomAt(new Point(Canvas.ActualWidth / 2, Canvas.ActualHeight / 2), Canvas.Zoom * 1.25), "Ctrl++", "plus"),
+            M("Zoom out", () => Canvas.ZoomAt(new Point(Canvas.ActualWidth / 2, Canvas.ActualHeight / 2), Canvas.Zoom / 1.25), "Ctrl+-", "minus"),
             M("Fit on screen", Canvas.Fit, "Ctrl+0", "fit"),
             M("Actual pixels (100%)", Canvas.ActualPixels, "Ctrl+1"),
             S(),
             M("Show / hide panels", TogglePanels, "Tab", "layers"),
-            M("Show / hide task bar", () => { _ = Settings.Toggle("TaskBar"); RebuildTaskBar(); }, icon: "more")));
+            M("Show / hide task bar", () => { _taskBarHidden = !_taskBarHidden; RebuildTaskBar(); }, icon: "more")));
 
         // Help holds the shortcut list, a link to the data folder and the About box, which appends
         // a version only when CurrentVersion is non-empty.
         MainMenu.Items.Add(Sub("Help", null,
-            M("Keyboard shortcuts", ShowHelp, icon: "keyboard"),
+            M("Keyboard shortcuts", () => InfoDialogs.Shortcuts(this), icon: "keyboard"),
             M("Open app data folder", () =>
             {
                 // Any failure to create or open the folder is swallowed, so this menu item never
@@ -539,10 +526,10 @@ public partial class MainWindow : Window, IEditorHost
     /// starts at index 0 and density at 25 percent.
     /// </summary>
     private void AdjPhotoFilter() => Dlg("Photo Filter", "Simulate a colored lens filter",
-        new[] { AdjustParam.Ch("f", "Filter", 0, PhotoFilters.Select(x => x.Name).ToArray()), AdjustParam.S("d", "Density", 1, 100, 25, 0, "%"), AdjustParam.C("l", "Preserve luminosity", true) },
+        new[] { AdjustParam.Ch("f", "Filter", 0, PhotoFilters.Select(x => x.name).ToArray()), AdjustParam.S("d", "Density", 1, 100, 25, 0, "%"), AdjustParam.C("l", "Preserve luminosity", true) },
         (c, p, w, h) =>
         {
-            var f = PhotoFilters[(int)c["f"]].C;
+            var f = PhotoFilters[(int)c["f"]].c;
             // A preset whose color has alpha 0 filters with the current foreground color _fg
             // instead of its own color.
             var color = f.A == 0 ? _fg : f;
