@@ -108,7 +108,7 @@ public partial class MainWindow : Window, IEditorHost
                 Add(UIx.OptSlider("Feather", 0, 100, Ctl.Feather, v => Ctl.Feather = v, "px", 0, 80));
                 if (tool == Tool.MagicWand)
                 {
-                    Add(UIx.OptSlider("Tolerance", 0, 255, Ctl.WandTolerance, v => Ctl.WandTolerance = v, "", 0, 90));
+                    Add(UIx.OptSlider("Tolerance", 0, 255, Ctl.WandTolerance, v => Ctl.WandTolerance = (int)v, "", 0, 90));
                     Add(Check("Contiguous", Ctl.WandContiguous, v => Ctl.WandContiguous = v));
                     Add(Check("Sample all layers", Ctl.SampleAll, v => Ctl.SampleAll = v));
                 }
