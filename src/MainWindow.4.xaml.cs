@@ -1,8 +1,8 @@
 /*
  * Builds the window's command buttons and holds its preset colours. TaskBtn returns a ghost-styled
  * button with an icon and a label for the task bar. Btn returns a Secondary- or Primary-styled
- * button for the caller to place. Both put the icon and text in a horizontal panel and make Click run the
- * given action.
+ * button for the caller to place. Both put the icon and text in a horizontal panel and make Click
+ * run the given action.
  */
 using Microsoft.Win32;
 using Sd = IxtaTor.Core.SelectionOps;
