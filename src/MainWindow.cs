@@ -45,8 +45,8 @@ public partial class MainWindow : Window, IEditorHost
     private Layer _layerDragItem;
 
     /// <summary>
-    /// Document that every menu action reads; null means no document is open, and Close all sets it
-    /// to null before showing the home screen.
+    /// Document that every menu action reads; null means no document is open. Close all closes each
+    /// document through CloseDoc, which asks to save and shows the home screen after the last.
     /// </summary>
     private Document _active;
     private bool _editingBg;
@@ -137,7 +137,7 @@ public partial class MainWindow : Window, IEditorHost
             M("Export…", ExportDoc, "Ctrl+Alt+E", "export"),
             S(),
             M("Close", () => CloseDoc(_active), "Ctrl+W", "close"),
-            M("Close all", () => { _active = null; ShowHome(); }),
+            M("Close all", () => { foreach (var d in Docs.ToList()) if (!CloseDoc(d)) return; }),
             S(),
             M("Photoshop compatibility…", ShowPsdInfo, icon: "info"),
             S(),
