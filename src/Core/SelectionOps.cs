@@ -3,7 +3,7 @@
  * and never an empty mask. These builders make masks from shapes and colours, combine them by the
  * four selection modes, and modify them: Grow dilates (a positive radius) or erodes (negative)
  * with a disc, Feather softens with the Gaussian used by the blurs, Smooth rounds off jagged
- * edges, Border keeps the band around the edge. Outline gives the geometry drawn as marching ants.
+ * edges. Outline gives the geometry drawn as marching ants.
  */
 using System.Windows;
 using System.Windows.Media;
@@ -229,22 +229,6 @@ public static class SelectionOps
         Filters.BoxBlurFloat(f, w, h, r);
         var o = new byte[m.Length];
         for (int i = 0; i < o.Length; i++) o[i] = f[i] >= 127.5f ? (byte)255 : (byte)0;
-        return o;
-    }
-
-    /// <summary>
-    /// The band of width t around the selection's edge: the selection grown by half the width less
-    /// the selection shrunk by the rest. Width 5 grows by 2 and shrinks by 3; width 1 gives 1 and 1
-    /// through the Math.Max, so the band is 2 pixels wide. When shrinking leaves nothing, the whole
-    /// grown area is the band.
-    /// </summary>
-    public static byte[] Border(byte[] m, int w, int h, int t)
-    {
-        var outer = Grow(m, w, h, Math.Max(1, t / 2))!;
-        var inner = Grow(m, w, h, -Math.Max(1, t - t / 2));
-        if (inner == null) return outer;
-        var o = new byte[m.Length];
-        for (int i = 0; i < o.Length; i++) o[i] = (byte)Math.Max(0, outer[i] - inner[i]);
         return o;
     }
 }
