@@ -75,10 +75,11 @@ public sealed class History
     public void Push(HistoryEntry e)
     {
         while (Entries.Count > Index) Entries.RemoveAt(Entries.Count - 1);
-        Entries.Add(e); Index++;
-        // Removal starts at 1 so the base entry stays first, and Index-- keeps Index just past the
-        // same last applied entry.
-        while (Entries.Count > MaxEntries) { Entries.RemoveAt(1); Index--; }
+        Index++; Entries.Add(e);
+        // Index moves before each collection change, so views answering that change read the new
+        // Index. Removal starts at 1 so the base entry stays first, and Index-- keeps Index just past
+        // the same last applied entry.
+        while (Entries.Count > MaxEntries) { Index--; Entries.RemoveAt(1); }
         UpdateFlags();
     }
     public HistoryEntry TakeUndo() { if (!CanUndo) return null; Index--; var e = Entries[Index]; UpdateFlags(); return e; }

@@ -1,8 +1,9 @@
 /*
  * The rules the jobs rest on, where a slip would break them: PSD blend keys both ways (foreign keys
  * approximated and flagged), adjustment blocks encoded and decoded for every kind, mask grey levels
- * and edge values, rect clipping and union with empty rects, the ends of Px.Over and Px.Lerp, and
- * the document's canonical "no selection" with Reselect swapping the last two selections.
+ * and edge values, rect clipping and union with empty rects, the ends of Px.Over and Px.Lerp,
+ * History's Index moved before the list it describes, and the
+ * document's canonical "no selection" with Reselect swapping the last two selections.
  */
 using System.Windows;
 using System.Windows.Media;
@@ -129,6 +130,21 @@ public class RuleTests
     [InlineData(0x00000000u, 0xFFFFFFFFu, 0.5f, 0x80808080u)]   // alpha mixes too
     public void LerpRunsFromAToB(uint a, uint b, float t, uint expected)
         => Assert.Equal(expected, Px.Lerp(a, b, t));
+
+    [Fact]
+    public void HistoryListChangesSeeTheNewIndex()
+    {
+        // The window answers each change of Entries at once (title, Undo/Redo, the selected row),
+        // so every added step and every trimmed oldest step must already find Index moved.
+        var h = new History("Open");
+        var seen = new List<(int index, int count)>();
+        h.Entries.CollectionChanged += (_, e) => { if (e.NewItems != null || e.OldStartingIndex == 1) seen.Add((h.Index, h.Entries.Count)); };
+        int pushes = History.MaxEntries + 1;
+        for (int i = 0; i < pushes; i++) h.Push(new HistoryEntry { Name = "Step" });
+        Assert.Equal(pushes + 2, seen.Count);   // every add, and the two trims past the cap
+        Assert.All(seen, s => Assert.Equal(s.count, s.index));
+        Assert.Equal((History.MaxEntries, false), (h.Index, h.CanRedo));
+    }
 
     [Fact]
     public void EmptySelectionIsNullAndReselectSwapsTheLastTwo() => Sta.Run(() =>
