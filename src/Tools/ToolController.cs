@@ -219,11 +219,12 @@ public sealed partial class ToolController
                 break;
             case Drag.Move: CommitTransform(); break;
             case Drag.Marquee:
-                var r = RectUtil.Clip(RectUtil.FromPoints(_down.X, _down.Y, _end.X, _end.Y), d.Width, d.Height);
+                var dragged = RectUtil.FromPoints(_down.X, _down.Y, _end.X, _end.Y);
+                var r = RectUtil.Clip(dragged, d.Width, d.Height);
                 // A click without a drag deselects, as a click of any selection tool outside does.
                 if ((_end - _down).Length < 1) { if (_mode == SelectMode.New) Deselect(); }
                 else if (!RectUtil.IsEmptyRect(r))
-                    Select(d, Tool == Tool.MarqueeEllipse ? SelectionOps.Ellipse(d.Width, d.Height, r) : SelectionOps.Rect(d.Width, d.Height, r));
+                    Select(d, Tool == Tool.MarqueeEllipse ? SelectionOps.Ellipse(d.Width, d.Height, dragged) : SelectionOps.Rect(d.Width, d.Height, r));
                 break;
             case Drag.Lasso:
                 if (_lasso!.Count > 2) Select(d, SelectionOps.Polygon(d.Width, d.Height, _lasso));

@@ -1,5 +1,5 @@
 /*
- * The gradient, paint bucket and rectangular marquee driven through ToolController as the canvas
+ * The gradient, paint bucket and the marquees driven through ToolController as the canvas
  * drives it (press, move, release and capture loss, in document points), against a small
  * IEditorHost that holds the document and the two colours.
  */
@@ -77,5 +77,17 @@ public class ToolJobTests
         Drag(ctl, new Point(5, 5), new Point(5, 5));
         Assert.False(d.HasSelection);
         Assert.Equal(4, d.History.Index);   // three steps on the new document
+    });
+
+    [Fact]
+    public void EllipticalMarqueePastTheEdgeKeepsTheDraggedCircle() => Sta.Run(() =>
+    {
+        var d = Make.Doc(20, 20, 0xFFFFFFFF);
+        var ctl = new ToolController(new Host { ActiveDoc = d }) { Tool = Tool.MarqueeEllipse };
+        Drag(ctl, new Point(-10, -10), new Point(10, 10));
+        // The quarter of the radius-10 circle about (0, 0), not a circle inside the clipped box.
+        Assert.Equal(new Int32Rect(0, 0, 10, 10), d.SelectionBounds);
+        Assert.Equal(255, d.Selection![9]);
+        Assert.Equal(0, d.Selection[7 * 20 + 7]);
     });
 }
