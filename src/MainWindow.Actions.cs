@@ -257,7 +257,7 @@ public partial class MainWindow : Window, IEditorHost
                 case Key.Y: Redo(); return true;
                 case Key.A: SelectAll(); return true;
                 case Key.D: if (shift) Reselect(); else Ctl.Deselect(); return true;
-                case Key.I: if (shift) InvertSelection(); else QuickAdjust("Invert", Adjustments.Invert); return true;
+                case Key.I: if (alt) ImageSize(); else if (shift) InvertSelection(); else QuickAdjust("Invert", Adjustments.Invert); return true;
                 case Key.T:
                     Ctl.BeginFreeTransform();
                     return true;
@@ -265,7 +265,7 @@ public partial class MainWindow : Window, IEditorHost
                     if (alt) ToggleClipping(); else if (shift) UngroupActiveLayer(); else GroupActiveLayer();
                     return true;
                 case Key.J: if (shift) LayerViaCut(); else LayerViaCopy(); return true;
-                case Key.C: Copy(shift); return true;
+                case Key.C: if (alt) CanvasSize(); else Copy(shift); return true;
                 case Key.X: Cut(); return true;
                 case Key.V: Paste(); return true;
                 case Key.L: AdjLevels(); return true;
