@@ -496,8 +496,10 @@ namespace IxtaTor
         {
             if (!EditableLayer()) return;
             if (!_active!.HasSelection) { Toast("Make a selection to clear, or use the Eraser"); return; }
-            // The operation returns an all-transparent array the size of the layer.
-            LayerOp("Clear", (p, w, h) => new uint[p.Length], "⌫");
+            // The operation returns an array the size of the layer, all transparent, or all hidden
+            // when the mask is the edit target.
+            uint clear = _active.ActiveLayer!.EditMask ? Masks.Gray(0) : 0;
+            LayerOp("Clear", (p, w, h) => { var n = new uint[p.Length]; Array.Fill(n, clear); return n; }, "⌫");
         }
 
         void FillSelection(bool useFg)

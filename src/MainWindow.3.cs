@@ -101,9 +101,10 @@ public partial class MainWindow : Window, IEditorHost
         Copy(false);
         if (_active!.HasSelection)
         {
-            // The operation returns an all-zero buffer, so the affected pixels become fully
-            // transparent.
-            LayerOp("Cut", (p, _, _) => new uint[p.Length], "✂");               // just the masked area
+            // The affected pixels become fully transparent, or hidden when the mask is the edit
+            // target.
+            uint clear = _active.ActiveLayer!.EditMask ? Masks.Gray(0) : 0;
+            LayerOp("Cut", (p, _, _) => { var n = new uint[p.Length]; Array.Fill(n, clear); return n; }, "✂");   // just the masked area
             return;
         }
 

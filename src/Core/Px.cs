@@ -1,8 +1,8 @@
 /*
  * Packed pixel helpers. A pixel is a uint 0xAARRGGBB with straight (not premultiplied) alpha; Pack
  * takes alpha first. Clamp turns the doubles of LUTs and filters into channel values, Luma is the
- * 0.299/0.587/0.114 weighting on a 0–255 scale, Lerp mixes every channel alpha included, and Over
- * is straight-alpha source-over with the source's alpha scaled by an amount. The HSL pair works on
+ * 0.299/0.587/0.114 weighting on a 0–255 scale, Lerp mixes alpha and the alpha-weighted colour,
+ * and Over is straight-alpha source-over with the source's alpha scaled by an amount. The HSL pair works on
  * 0–1 channels with hue 0–1 too.
  */
 using System.Globalization;
@@ -22,10 +22,14 @@ public static class Px
 
     public static double Luma(uint p) => 0.299 * R(p) + 0.587 * G(p) + 0.114 * B(p);
 
-    /// <summary>t = 0 gives a, t = 1 gives b.</summary>
-    public static uint Lerp(uint a, uint b, float t) => Pack(
-        Clamp(A(a) + (A(b) - A(a)) * t), Clamp(R(a) + (R(b) - R(a)) * t),
-        Clamp(G(a) + (G(b) - G(a)) * t), Clamp(B(a) + (B(b) - B(a)) * t));
+    /// <summary>t = 0 gives a, t = 1 gives b. Colour is weighted by alpha, so a transparent side lends none.</summary>
+    public static uint Lerp(uint a, uint b, float t)
+    {
+        double alpha = A(a) + (A(b) - A(a)) * (double)t;
+        if (Clamp(alpha) == 0) return 0;
+        double u = A(b) * (double)t / alpha;   // b's share of the colour; t itself when both are opaque
+        return Pack(Clamp(alpha), Clamp(R(a) + (R(b) - R(a)) * u), Clamp(G(a) + (G(b) - G(a)) * u), Clamp(B(a) + (B(b) - B(a)) * u));
+    }
 
     // Source-over with an opacity multiplier.
     public static uint Over(uint dst, uint src, double amount)

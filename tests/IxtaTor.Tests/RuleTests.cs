@@ -1,8 +1,8 @@
 /*
  * The rules the jobs rest on, where a slip would break them: PSD blend keys both ways (foreign keys
  * approximated and flagged), adjustment blocks encoded and decoded for every kind, mask grey levels
- * and edge values, rect clipping and union with empty rects, the ends of Px.Over and Px.Lerp,
- * History's Index moved before the list it describes, and the
+ * and edge values, rect clipping and union with empty rects, the ends of Px.Over and Px.Lerp (with
+ * colour weighted by alpha), History's Index moved before the list it describes, and the
  * document's canonical "no selection" with Reselect swapping the last two selections.
  */
 using System.Windows;
@@ -127,7 +127,10 @@ public class RuleTests
     [Theory]
     [InlineData(0x10203040u, 0xF0E0D0C0u, 0f, 0x10203040u)]
     [InlineData(0x10203040u, 0xF0E0D0C0u, 1f, 0xF0E0D0C0u)]
-    [InlineData(0x00000000u, 0xFFFFFFFFu, 0.5f, 0x80808080u)]   // alpha mixes too
+    [InlineData(0x00000000u, 0xFFFFFFFFu, 0.5f, 0x80FFFFFFu)]   // alpha mixes; a transparent side lends no colour
+    [InlineData(0xFFFFFFFFu, 0x00000000u, 128 / 255f, 0x7FFFFFFFu)]   // a half-covered clear leaves no dark fringe
+    [InlineData(0xFFFFFFFFu, 0xFF000000u, 128 / 255f, 0xFF7F7F7Fu)]   // opaque mask greys mix as before
+    [InlineData(0x00102030u, 0x00405060u, 0.5f, 0x00000000u)]   // nothing mixed with nothing is 0
     public void LerpRunsFromAToB(uint a, uint b, float t, uint expected)
         => Assert.Equal(expected, Px.Lerp(a, b, t));
 
