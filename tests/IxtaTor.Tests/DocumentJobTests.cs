@@ -1,8 +1,8 @@
 /*
- * One test for each editing job of the Core, driven the way the window drives it: a new
- * document's composite, a brush stroke with undo and redo, blend modes through Document.Render,
- * free transform with undo, canvas rotation and image size with history (the window's DocOp), a
- * filter and an adjustment kept inside the selection (the window's LayerOp), and a history jump.
+ * One test for each editing job of the Core: a new document's composite, a brush stroke with undo
+ * and redo, blend modes through Document.Render, free transform with undo, the Core calls behind
+ * canvas rotation and image size (Transforms, SetSize, one recorded step that undoes), a filter
+ * and an adjustment kept inside a soft selection by Filters.Masked, and a history jump.
  */
 using System.Windows;
 using IxtaTor.Core;
@@ -90,79 +90,62 @@ public class DocumentJobTests
     });
 
     [Fact]
-    public void RotateCanvasAndImageSizeMapEveryLayerAsOneStep() => Sta.Run(() =>
+    public void TurnedAndResampledLayerUndoesToItsOldSizePixelsAndMask() => Sta.Run(() =>
     {
+        // The Core calls that Rotate 90° CW and Image size make on each layer's pixels and mask:
+        // Transforms.Rotate90 and Resize, then Document.SetSize and one Record that Undo reverts.
         var d = Make.Doc(4, 2, 0xFFFFFFFF);
-        d.ActiveLayer!.Pixels[0] = 0xFFFF0000;   // a marker at the top-left
+        var l = d.ActiveLayer!;
+        l.Pixels[0] = 0xFFFF0000;   // a marker at the top-left
+        var mask = Make.Solid(8, Masks.Gray(255));
+        mask[0] = Masks.Gray(0);
+        l.SetMask(mask);
         d.RenderAll();
-        // As the window's DocOp runs RotateCanvas(1) and ImageSize: every layer mapped, then the
-        // document's size, the selection dropped, one recorded step.
-        void DocOp(string name, Func<uint[], int, int, uint[]> f, int nw, int nh)
-        {
-            var st = d.Capture();
-            int w = d.Width, h = d.Height;
-            foreach (var l in d.Layers) l.SetPixels(f(l.Pixels, w, h), nw, nh);
-            d.SetSize(nw, nh);
-            d.SetSelection(null);
-            d.RenderAll();
-            d.Record(name, st);
-        }
+        var before = d.Capture();
 
-        DocOp("Rotate 90° CW", Transforms.Rotate90, 2, 4);
-        Assert.Equal((2, 4), (d.Width, d.Height));
-        Assert.Equal(0xFFFFFFFF, d.Flat[0]);
-        Assert.Equal(0xFFFF0000, d.Flat[1]);   // clockwise: the top-left corner goes to the top-right
+        var turned = Transforms.Rotate90(l.Pixels, 4, 2);
+        var turnedMask = Transforms.Rotate90(mask, 4, 2);
+        Assert.Equal(0xFFFF0000, turned[1]);   // clockwise: the top-left corner goes to the top-right
+        Assert.Equal(Masks.Gray(0), turnedMask[1]);
+        l.SetPixels(Transforms.Resize(turned, 2, 4, 4, 8), 4, 8);
+        l.SetMask(Transforms.Resize(turnedMask, 2, 4, 4, 8));
+        d.SetSize(4, 8);
+        d.RenderAll();
+        d.Record("Image Size", before);
+        Assert.Equal(32, d.Flat.Length);
+        Assert.Equal(0xFFFFFFFF, d.Flat[31]);   // the resampled layer fits and is drawn
 
-        DocOp("Image Size", (p, w, h) => Transforms.Resize(p, w, h, 4, 8), 4, 8);
-        Assert.Equal((4, 8), (d.Width, d.Height));
-        Assert.Equal(32, d.ActiveLayer!.Pixels.Length);
-        Assert.All(d.Flat, p => Assert.Equal(255, Px.A(p)));   // the resized layer fits and is drawn
-
-        Assert.True(d.Undo());
-        Assert.Equal((2, 4), (d.Width, d.Height));
-        Assert.Equal(0xFFFF0000, d.Flat[1]);
         Assert.True(d.Undo());
         Assert.Equal((4, 2), (d.Width, d.Height));
-        Assert.Equal(0xFFFF0000, d.Flat[0]);
+        Assert.Equal(0xFFFF0000, l.Pixels[0]);
+        Assert.Same(mask, l.Mask);
+        Assert.Equal(8, d.Flat.Length);
     });
 
     [Theory]
     [InlineData("Gaussian Blur")]
     [InlineData("Invert")]
-    public void FilterAndAdjustmentStayInsideTheSelection(string name) => Sta.Run(() =>
+    public void MaskedKeepsAFilterOrAdjustmentInsideTheSelection(string name)
     {
-        Func<uint[], int, int, uint[]> f = name == "Invert"
-            ? (p, w, h) => Adjustments.Invert(p)
-            : (p, w, h) => Filters.GaussianBlur(p, w, h, 2);
-        var d = Make.Doc(8, 8, 0xFFFFFFFF);
-        var l = d.ActiveLayer!;
-        for (int i = 0; i < 64; i++) l.Pixels[i] = Px.Pack(255, i * 37 % 256, i * 91 % 256, i * 13 % 256);
+        // Every filter and adjustment hands Filters.Masked its result over the whole layer; Masked
+        // keeps it to the selection and mixes it by coverage on the soft edge.
+        var orig = new uint[64];
+        for (int i = 0; i < 64; i++) orig[i] = Px.Pack(255, i * 37 % 256, i * 91 % 256, i * 13 % 256);
+        var res = name == "Invert" ? Adjustments.Invert(orig) : Filters.GaussianBlur(orig, 8, 8, 2);
         // Columns 0-2 selected, column 3 half selected, the rest not.
         var sel = new byte[64];
         for (int y = 0; y < 8; y++) { for (int x = 0; x < 3; x++) sel[y * 8 + x] = 255; sel[y * 8 + 3] = 128; }
-        d.SetSelection(sel);
-
-        // As the window's LayerOp: the function sees the whole layer, Masked keeps its result to
-        // the selection.
-        var before = d.Capture();
-        var orig = l.Target;
-        var res = f(orig, 8, 8);
-        l.SetTarget(Filters.Masked(orig, res, d.Selection!), true);
-        d.RenderAll();
-        d.Record(name, before);
+        var kept = Filters.Masked(orig, res, sel);
 
         Assert.NotEqual(orig.Where((_, i) => i % 8 < 3), res.Where((_, i) => i % 8 < 3));
         for (int i = 0; i < 64; i++)
         {
-            uint o = orig[i], r = res[i], n = l.Pixels[i];
+            uint o = orig[i], r = res[i], n = kept[i];
             if (i % 8 < 3) Assert.Equal(r, n);
             else if (i % 8 > 3) Assert.Equal(o, n);
             else Assert.InRange(Px.R(n), Math.Min(Px.R(o), Px.R(r)), Math.Max(Px.R(o), Px.R(r)));
         }
-        Assert.Equal(l.Pixels, d.Flat);
-        Assert.True(d.Undo());
-        Assert.Equal(orig, l.Pixels);
-    });
+    }
 
     [Fact]
     public void HistoryJumpMovesToAnyStep() => Sta.Run(() =>
