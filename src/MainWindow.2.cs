@@ -496,10 +496,8 @@ namespace IxtaTor
         {
             if (!EditableLayer()) return;
             if (!_active!.HasSelection) { Toast("Make a selection to clear, or use the Eraser"); return; }
-            // The operation returns an array the size of the layer, all transparent, or all hidden
-            // when the mask is the edit target.
-            uint clear = _active.ActiveLayer!.EditMask ? Masks.Gray(0) : 0;
-            LayerOp("Clear", (p, w, h) => { var n = new uint[p.Length]; Array.Fill(n, clear); return n; }, "⌫");
+            // Cleared pixels are transparent, or hidden when the mask is the edit target.
+            FillTarget("Clear", _active.ActiveLayer!.EditMask ? Masks.Gray(0) : 0, "⌫");
         }
 
         void FillSelection(bool useFg)
@@ -508,8 +506,12 @@ namespace IxtaTor
             // The color is resolved once here, so the fill uses the color current when the command
             // starts.
             uint col = Px.FromColor(useFg ? _fg : _bg);
-            LayerOp(useFg ? "Fill Foreground" : "Fill Background", (p, w, h) => { var n = new uint[p.Length]; Array.Fill(n, col); return n; }, "◧");
+            FillTarget(useFg ? "Fill Foreground" : "Fill Background", col, "◧");
         }
+
+        // Sets the selected part of the active layer's edit target to one value.
+        void FillTarget(string name, uint value, string icon)
+            => LayerOp(name, (p, w, h) => { var n = new uint[p.Length]; Array.Fill(n, value); return n; }, icon);
 
         void StrokeSelection()
         {

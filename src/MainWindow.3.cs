@@ -103,8 +103,7 @@ public partial class MainWindow : Window, IEditorHost
         {
             // The affected pixels become fully transparent, or hidden when the mask is the edit
             // target.
-            uint clear = _active.ActiveLayer!.EditMask ? Masks.Gray(0) : 0;
-            LayerOp("Cut", (p, _, _) => { var n = new uint[p.Length]; Array.Fill(n, clear); return n; }, "✂");   // just the masked area
+            FillTarget("Cut", _active.ActiveLayer!.EditMask ? Masks.Gray(0) : 0, "✂");   // just the masked area
             return;
         }
 

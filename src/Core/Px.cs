@@ -2,8 +2,8 @@
  * Packed pixel helpers. A pixel is a uint 0xAARRGGBB with straight (not premultiplied) alpha; Pack
  * takes alpha first. Clamp turns the doubles of LUTs and filters into channel values, Luma is the
  * 0.299/0.587/0.114 weighting on a 0–255 scale, Lerp mixes alpha and the alpha-weighted colour,
- * and Over is straight-alpha source-over with the source's alpha scaled by an amount. The HSL pair works on
- * 0–1 channels with hue 0–1 too.
+ * and Over is straight-alpha source-over with the source's alpha scaled by an amount. The HSL pair
+ * works on 0–1 channels with hue 0–1 too.
  */
 using System.Globalization;
 using System.Windows.Media;
