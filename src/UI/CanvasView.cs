@@ -189,7 +189,7 @@ public sealed class CanvasView : FrameworkElement
             }
         }
     }
-    static Rect Snap(Rect r) => new(Math.Round(r.X) + .5, Math.Round(r.Y) + .5, Math.Round(r.Width) - 1, Math.Round(r.Height) - 1);
+    static Rect Snap(Rect r) => new(Math.Round(r.X) + .5, Math.Round(r.Y) + .5, Math.Max(0, Math.Round(r.Width) - 1), Math.Max(0, Math.Round(r.Height) - 1));
 
     public void DrawAnts(DrawingContext dc, Geometry g, double thickness)
     {
