@@ -185,9 +185,11 @@ public static class Transforms
         // Strong downscale: pre-average with a true area filter and resample that.
         // det ≈ the linear scale.
         double detM = Math.Sqrt(Math.Abs(m.M11 * m.M22 - m.M12 * m.M21));
-        if (detM < 0.5)
+        int pw = Math.Max(1, (int)(w * detM * 1.5)), ph = Math.Max(1, (int)(h * detM * 1.5));
+        // Only while the pre-filter still shrinks the image: at 1×1 it cannot, and resampling
+        // that would recurse for ever.
+        if (detM < 0.5 && (pw < w || ph < h))
         {
-            int pw = Math.Max(1, (int)(w * detM * 1.5)), ph = Math.Max(1, (int)(h * detM * 1.5));
             var pre = AreaDown(src, w, h, pw, ph);
             var back = new Matrix(w / (double)pw, 0, 0, h / (double)ph, 0, 0);
             back.Append(m);

@@ -87,6 +87,13 @@ public class DocumentJobTests
         Assert.True(d.Undo());
         Assert.Equal(before, d.Flat);
         Assert.Equal(0xFFFF0000, layer.Pixels[2 * 12 + 2]);
+
+        // A strong downscale of a tiny document ends: the area pre-filter stops at 1×1.
+        var tiny = Make.Doc(2, 2, 0xFFFF0000);
+        var shrink = TransformSession.Begin(tiny, true);
+        shrink.Sx = shrink.Sy = 0.1;
+        shrink.Commit(tiny, "Free Transform");
+        Assert.Equal("Free Transform", tiny.History.Entries[^1].Name);
     });
 
     [Fact]
