@@ -1,6 +1,7 @@
 /*
  * The rules the jobs rest on, where a slip would break them: PSD blend keys both ways (foreign keys
- * approximated and flagged), adjustment blocks encoded and decoded for every kind, mask grey levels
+ * approximated and flagged), adjustment blocks encoded and decoded for every kind, a PSD descriptor
+ * written back as it was read, mask grey levels
  * and edge values, rect clipping and union with empty rects, the ends of Px.Over and Px.Lerp (with
  * colour weighted by alpha), History's Index moved before the list it describes, and the
  * document's canonical "no selection" with Reselect swapping the last two selections.
@@ -77,6 +78,29 @@ public class RuleTests
     };
 
     static AdjustmentSpec Spec(string kind, params (string, double)[] p) => new() { Kind = kind, P = AdjustmentSpec.D(p) };
+
+    static void Id(BeWriter w, string id) { w.U32(0); w.Sig(id); }
+
+    [Fact]
+    public void DescriptorWritesBackEveryValueItRead()
+    {
+        var w = new BeWriter();
+        w.Unicode(""); Id(w, "null"); w.U32(4);
+        Id(w, "Big "); w.Sig("comp"); w.U64(1234567890123UL);
+        Id(w, "Pts "); w.Sig("UnFl"); w.Sig("#Pxl"); w.U32(2); w.F64(1.5); w.F64(-2);
+        Id(w, "Cls "); w.Sig("type"); w.Unicode("Layer"); Id(w, "Lyr ");
+        Id(w, "null"); w.Sig("obj "); w.U32(6);
+        w.Sig("prop"); w.Unicode(""); Id(w, "Lyr "); Id(w, "Bckg");
+        w.Sig("name"); w.Unicode(""); Id(w, "Lyr "); w.Unicode("Layer 1");
+        w.Sig("Enmr"); w.Unicode(""); Id(w, "Lyr "); Id(w, "Ordn"); Id(w, "Trgt");
+        w.Sig("rele"); w.Unicode(""); Id(w, "Lyr "); w.I32(-1);
+        w.Sig("Idnt"); w.I32(7);
+        w.Sig("indx"); w.I32(3);
+        var bytes = w.ToArray();
+        var back = new BeWriter();
+        Descriptor.Read(new BeReader(bytes)).Write(back);
+        Assert.Equal(bytes, back.ToArray());
+    }
 
     [Theory]
     [InlineData((byte)0, 0xFF000000u)]

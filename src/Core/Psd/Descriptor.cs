@@ -77,23 +77,24 @@ public sealed class Descriptor
         return l;
     }
 
-    static double[] ReadDoubles(BeReader r)
+    static (string Unit, double[] Values) ReadDoubles(BeReader r)
     {
-        r.Sig();
+        string unit = r.Sig();
         uint n = r.U32();
         var values = new List<double>();
         for (uint i = 0; i < n; i++) values.Add(r.F64());
-        return values.ToArray();
+        return (unit, values.ToArray());
     }
 
-    static List<object?> ReadRefs(BeReader r)
+    /// <summary>Each reference item keeps its form key, so the writer can tell "prop" from "name" and "Idnt" from "indx".</summary>
+    static List<(string Form, object Value)> ReadRefs(BeReader r)
     {
-        var l = new List<object?>();
+        var l = new List<(string Form, object Value)>();
         uint n = r.U32();
         for (uint i = 0; i < n; i++)
         {
             string t = r.Sig();
-            l.Add(t switch
+            l.Add((t, t switch
             {
                 "prop" => (Name: r.Unicode(), ClassId: Id(r), KeyId: Id(r)),
                 "Clss" => (object)new ClassRef(r.Unicode(), Id(r)),
@@ -102,7 +103,7 @@ public sealed class Descriptor
                 "Idnt" or "indx" => r.I32(),
                 "name" => (Name: r.Unicode(), ClassId: Id(r), r.Unicode()),
                 _ => throw new InvalidDataException("Unknown reference type " + t)
-            });
+            }));
         }
         return l;
     }
@@ -147,7 +148,27 @@ public sealed class Descriptor
             case bool b: w.Sig("bool"); w.U8((byte)(b ? 1 : 0)); break;
             case byte[] b: w.Sig("tdta"); w.U32((uint)b.Length); w.Bytes(b); break;
             case List<object?> l: w.Sig("VlLs"); w.U32((uint)l.Count); foreach (object? i in l) WriteValue(w, i); break;
+            case long l: w.Sig("comp"); w.U64((ulong)l); break;
+            case ValueTuple<string, double[]> u: w.Sig("UnFl"); w.Sig(u.Item1); w.U32((uint)u.Item2.Length); foreach (double x in u.Item2) w.F64(x); break;
+            case ClassRef c: w.Sig("type"); w.Unicode(c.Name); WriteId(w, c.ClassId); break;
+            case List<(string Form, object Value)> l: w.Sig("obj "); w.U32((uint)l.Count); foreach (var (form, r) in l) WriteRef(w, form, r); break;
             default: throw new NotSupportedException("Cannot write descriptor value " + v?.GetType().Name);
+        }
+    }
+
+    static void WriteRef(BeWriter w, string form, object v)
+    {
+        w.Sig(form);
+        switch (v)
+        {
+            case int i: w.I32(i); break;
+            case ClassRef c: w.Unicode(c.Name); WriteId(w, c.ClassId); break;
+            case ValueTuple<string, string, int> t: w.Unicode(t.Item1); WriteId(w, t.Item2); w.I32(t.Item3); break;
+            case ValueTuple<string, string, string, string> t: w.Unicode(t.Item1); WriteId(w, t.Item2); WriteId(w, t.Item3); WriteId(w, t.Item4); break;
+            case ValueTuple<string, string, string> t:
+                w.Unicode(t.Item1); WriteId(w, t.Item2);
+                if (form == "name") w.Unicode(t.Item3); else WriteId(w, t.Item3);
+                break;
         }
     }
 }
