@@ -1,7 +1,7 @@
 /*
  * The rules the jobs rest on, where a slip would break them: PSD blend keys both ways (foreign keys
  * approximated and flagged), adjustment blocks encoded and decoded for every kind, a PSD descriptor
- * written back as it was read, mask grey levels
+ * written back as it was read, a text layer's font taken from the font set, mask grey levels
  * and edge values, rect clipping and union with empty rects, the ends of Px.Over and Px.Lerp (with
  * colour weighted by alpha), History's Index moved before the list it describes, and the
  * document's canonical "no selection" with Reselect swapping the last two selections.
@@ -101,6 +101,22 @@ public class RuleTests
         Descriptor.Read(new BeReader(bytes)).Write(back);
         Assert.Equal(bytes, back.ToArray());
     }
+
+    [Fact]
+    public void TextTakesItsFontFromTheFontSetNotTheNamesBeforeIt() => Sta.Run(() =>
+    {
+        string ed = "<< /EngineDict << /StyleRun << /RunArray [ << /StyleSheet << /StyleSheetData << /Font 0 >> >> >> ] >> >>" +
+            " /ResourceDict << /KinsokuSet [ << /Name (PhotoshopKinsokuHard) >> ] /StyleSheetSet [ << /Name (Normal RGB) >> ]" +
+            " /FontSet [ << /Name (Arial-BoldMT) >> << /Name (AdobeInvisFont) >> ] >> >>";
+        var w = new BeWriter();
+        w.U16(1); foreach (double v in new double[] { 1, 0, 0, 1, 10, 50 }) w.F64(v); w.U16(50); w.U32(16);
+        w.Unicode(""); Id(w, "TxLr"); w.U32(1);
+        w.U32(10); w.Bytes(System.Text.Encoding.ASCII.GetBytes("EngineData"));
+        var eng = System.Text.Encoding.Latin1.GetBytes(ed);
+        w.Sig("tdta"); w.U32((uint)eng.Length); w.Bytes(eng);
+        var t = PsdText.Parse(w.ToArray(), 0, 0);
+        Assert.Equal(("Arial", true), (t.Font, t.Bold));
+    });
 
     [Theory]
     [InlineData((byte)0, 0xFF000000u)]

@@ -1,7 +1,7 @@
 /*
  * Turns the bytes of one text block into a TextSpec. It reads the transform and a descriptor,
  * takes the story text, and pulls font size, fill colour, font index and faux styles out of the
- * EngineData bytes with regular expressions. FontNames lists the font names in EngineData, and
+ * EngineData bytes with regular expressions. FontNames lists the names of EngineData's font set, and
  * MapPostScriptName matches the chosen name against installed WPF families. The set of installed
  * families is kept in a static field once the first lookup builds it. The matrix scale multiplies
  * the size, and the translation terms give the position.
@@ -111,12 +111,17 @@ public static class PsdText
     private static List<string> FontNames(byte[] eng)
     {
         List<string> list = new();
-        // /Name (...) entries each with a PS name; collect them in order
+        // /Name (...) entries each with a PS name; collect them in order. Style run font indices
+        // count within the first /FontSet array, so the scan starts there (the kinsoku and style
+        // sheet sets before it hold names too) and stops where that array closes.
         byte[] anchor = Encoding.ASCII.GetBytes("/Name (");
+        int start = eng.AsSpan().IndexOf(Encoding.ASCII.GetBytes("/FontSet")), depth = 0;
         // Scans byte by byte for "/Name (" and reads up to the first unescaped ')'. A backslash
         // makes the next byte literal, so "\)" stays inside the name.
-        for (int i = 0; i + anchor.Length < eng.Length; i++)
+        for (int i = Math.Max(0, start); i + anchor.Length < eng.Length; i++)
         {
+            if (eng[i] == '[') depth++;
+            else if (eng[i] == ']' && --depth == 0 && start >= 0) break;
             bool hit = true;
             for (int k = 0; k < anchor.Length && hit; k++) if (eng[i + k] != anchor[k]) hit = false;
             if (!hit) continue;
