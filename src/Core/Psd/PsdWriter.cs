@@ -89,8 +89,9 @@ public static class PsdWriter
         // Build output layer records with group markers.
         List<OutRec> recs = BuildRecords(doc);
 
-        // Initial capacity is four bytes per pixel plus 1 MiB.
-        BeWriter bw = new(w * h * 4 + (1 << 20));
+        // Initial capacity is four bytes per pixel plus 1 MiB, counted in long and clamped to the
+        // largest byte array, as a document within 30,000 per side can pass the int range.
+        BeWriter bw = new((int)Math.Min(Array.MaxLength, (long)w * h * 4 + (1 << 20)));
         // Header: signature, version 1, six reserved bytes, 3 or 4 channels, then height, width, 8
         // bits per channel and colour mode 3 (RGB).
         bw.Sig("8BPS"); bw.U16(1); bw.Zeros(6); bw.U16((ushort)(alpha ? 4 : 3));
