@@ -216,7 +216,7 @@ namespace IxtaTor
             if (_active == null) return;
             string? n = SkyDialog.Prompt(this, "Rename layer", "Layer name", l.Name);
             // A cancelled, blank or unchanged name records nothing. The stored name is trimmed.
-            if (string.IsNullOrWhiteSpace(n) || n == l.Name) return;
+            if (string.IsNullOrWhiteSpace(n) || n.Trim() == l.Name) return;
             var st = _active.Capture();
             l.Name = n.Trim();
             _active.Record("Rename Layer", st, "T");
