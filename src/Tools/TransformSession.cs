@@ -124,11 +124,14 @@ public sealed class TransformSession
         {
             float op = (float)layer.Opacity;
             uint[] rem = s.Remainder;
+            uint[]? mask = layer.Mask != null && layer.MaskEnabled ? layer.Mask : null;
             Parallel.For(0, below.Length, i =>
             {
-                // Only remainder pixels with a nonzero top byte are blended. The layer opacity is
-                // applied here because these pixels are baked into Below for preview.
-                if (rem[i] >> 24 != 0) below[i] = Px.Over(below[i], rem[i], op);
+                // Only remainder pixels with a nonzero top byte are blended. The layer opacity and
+                // an enabled mask are applied here because these pixels are baked into Below for
+                // preview.
+                uint v = mask == null ? rem[i] : Px.WithAlpha(rem[i], Px.A(rem[i]) * Masks.Value(mask[i]) / 255);
+                if (v >> 24 != 0) below[i] = Px.Over(below[i], v, op);
             });
         }
         var above = new uint[w * h];
