@@ -184,9 +184,10 @@ public static class AdjustDialog
                 return;
             }
             status.Text = "Rendering…";
-            // Values are copied so edits made while the task runs cannot change its input; the
-            // curve editor is shared, not copied.
-            var snapshot = new AdjustContext { V = new Dictionary<string, double>(ctx.V), Curves = ctx.Curves };
+            // Values and curve points are copied so edits made while the task runs cannot change
+            // its input: the task reads a detached editor, not the one the user drags.
+            var snapshot = new AdjustContext { V = new Dictionary<string, double>(ctx.V) };
+            if (ctx.Curves != null) { snapshot.Curves = new CurvesEditor(); snapshot.Curves.Points.Clear(); snapshot.Curves.Points.AddRange(ctx.Curves.Points); }
             uint[] r;
             // Filter and selection mask both run off the UI thread; an exception shows in the
             // status line and leaves the last preview in place.
