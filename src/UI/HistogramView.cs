@@ -23,6 +23,7 @@ public sealed class HistogramView : FrameworkElement
     public void Update(uint[]? px)
     {
         Array.Clear(_r); Array.Clear(_g); Array.Clear(_b); Array.Clear(_l);
+        _info = "";
         if (px is not null)
         {
             // The stride caps the work on large images: 12,000,000 pixels gives step 30 and
