@@ -156,7 +156,7 @@ namespace IxtaTor.UI
                 if (double.TryParse(t, System.Globalization.NumberStyles.Float,
                         System.Globalization.CultureInfo.InvariantCulture, out var v) ||
                     double.TryParse(t, out v))
-                    s.Value = Math.Clamp(v, min, max);
+                    s.Value = Math.Clamp(s.IsSnapToTickEnabled ? Math.Round(v) : v, min, max);
                 box.Text = Fmt(s.Value, decimals) + suffix;
             }
             // Unlike OptSlider, Enter keeps focus in the box, so the focus-loss commit only runs
