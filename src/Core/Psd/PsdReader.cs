@@ -12,11 +12,11 @@ public static class PsdReader
 
     public static PsdReadResult Read(string path) => Read(File.ReadAllBytes(path), Path.GetFileName(path));
 
-    /// <summary>Reads only the flattened (merged) image.</summary>
-    public static (uint[] Pixels, int Width, int Height) ReadComposite(string path)
+    /// <summary>Reads only the flattened (merged) image; Pixels is null when the file has none that can be used.</summary>
+    public static (uint[]? Pixels, int Width, int Height) ReadComposite(string path)
     {
         var result = Read(File.ReadAllBytes(path), Path.GetFileName(path), compositeOnly: true);
-        return (result.Composite!, result.Width, result.Height);
+        return (result.Composite, result.Width, result.Height);
     }
 
     public static PsdReadResult Read(byte[] data, string title, bool compositeOnly = false)
