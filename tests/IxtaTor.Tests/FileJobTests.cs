@@ -1,7 +1,8 @@
 /*
  * The file jobs, each written and read back: a layered PSD (layers, a mask, a Hue/Saturation
- * adjustment layer and the composite), the .skyphoto project (layers, their properties and the
- * composite), and flat PNG and JPEG images. Files go to the temp folder and are deleted.
+ * adjustment layer and the composite; placed from its layers when it marks its merged image as
+ * not real), the .skyphoto project (layers, their properties and the composite), and flat PNG and
+ * JPEG images. Files go to the temp folder and are deleted.
  */
 using System.IO;
 using System.Windows;
@@ -34,6 +35,18 @@ public class FileJobTests
         Assert.Equal(40.0, back.Layers[0].Adjustment!["h"]);
         Assert.Equal(src.Flat, read.Composite);
         Assert.Equal(src.Flat, back.Flat);
+
+        // A file that marks its merged image as not real is placed from its layers.
+        src.PsdData = new PsdDocData();
+        src.PsdData.Resources.Add((0x0421, new byte[13]));   // version info: hasRealMergedData = 0
+        string path = Make.TempPath(".psd");
+        try
+        {
+            File.WriteAllBytes(path, PsdWriter.Write(src));
+            Assert.Null(PsdReader.ReadComposite(path).Pixels);
+            Assert.Equal(src.Flat, ImageIO.LoadPixels(path).px);
+        }
+        finally { File.Delete(path); }
     });
 
     [Fact]

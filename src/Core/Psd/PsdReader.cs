@@ -106,7 +106,9 @@ public static class PsdReader
                 composite = ReadComposite(r, width, height, depth, mode, channels, psb, palette, layerAlpha || raw.Count == 0);
         }
         catch (Exception ex) { result.Warnings.Add("Merged image unreadable: " + ex.Message); }
-        if (mergedAlpha && raw.Count > 0) composite = null;
+        // A merged image the file marks as not real is dropped when layers exist; a composite-only
+        // read skips the layers, so it drops it too and its caller composites the layers instead.
+        if (mergedAlpha && (raw.Count > 0 || compositeOnly)) composite = null;
         result.Composite = composite;
 
         if (compositeOnly) return result;
