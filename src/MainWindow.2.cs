@@ -254,7 +254,8 @@ namespace IxtaTor
             if (!RequireDoc()) return;
             Ctl.FinishPending();
             var d = _active!;
-            var vis = d.Layers.Where(l => l.Visible).ToList();
+            // A layer in a hidden group is not drawn, so it is not merged away either.
+            var vis = d.Layers.Where(l => l.Visible && Compositor.GroupVisible(l.Group, d.Groups, out _)).ToList();
             if (vis.Count < 2) { Toast("Need at least two visible layers"); return; }
             var st = d.Capture();
             var flat = new uint[d.Width * d.Height];

@@ -47,7 +47,7 @@ public static class Compositor
 
     /// Layer-group visibility/opacity. Walks every ancestor of a '/'-separated group
     /// path: a hidden ancestor hides the layer, visible ones multiply their opacity.
-    static bool GroupVisible(string? path, IReadOnlyDictionary<string,GroupInfo>? groups, out double opacity)
+    internal static bool GroupVisible(string? path, IReadOnlyDictionary<string,GroupInfo>? groups, out double opacity)
     {
         opacity = 1;
         if (string.IsNullOrEmpty(path) || groups == null || groups.Count == 0) return true;
