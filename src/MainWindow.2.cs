@@ -385,8 +385,8 @@ namespace IxtaTor
         }
 
         /// <summary>
-        /// `f` receives the layer's pixels, width and height, and must return an array of the same
-        /// canvas size.
+        /// `f` receives the layer's pixels (then its mask, which moves with them), width and
+        /// height, and must return an array of the same canvas size.
         /// </summary>
         void LayerTransform(string name, Func<uint[], int, int, uint[]> f)
         {
@@ -396,6 +396,7 @@ namespace IxtaTor
             var l = d.ActiveLayer!;
             var st = d.Capture();
             l.SetPixels(f(l.Pixels, d.Width, d.Height), d.Width, d.Height);
+            if (l.Mask != null) l.SetMask(f(l.Mask, d.Width, d.Height));
             Finish(d, l);
             d.Record(name, st, "⇋");
         }
@@ -421,6 +422,8 @@ namespace IxtaTor
             if (dx == 0 && dy == 0) return;
             var st = d.Capture();
             l.SetPixels(Transforms.Canvas(l.Pixels, d.Width, d.Height, d.Width, d.Height, dx, dy, 0), d.Width, d.Height);
+            // The mask moves with the pixels; the strip it uncovers takes the mask's edge value.
+            if (l.Mask != null) l.SetMask(Transforms.Canvas(l.Mask, d.Width, d.Height, d.Width, d.Height, dx, dy, Masks.Gray(Masks.EdgeValue(l.Mask, d.Width, d.Height))));
             Finish(d, l);
             d.Record("Align Layer", st, "⇤");
         }
