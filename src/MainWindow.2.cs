@@ -508,8 +508,8 @@ namespace IxtaTor
         {
             if (!EditableLayer()) return;
             // The color is resolved once here, so the fill uses the color current when the command
-            // starts.
-            uint col = Px.FromColor(useFg ? _fg : _bg);
+            // starts; on a mask it is the grey of its luma, as the brushes paint there.
+            uint col = ToolController.Tone(_active!.ActiveLayer!, Px.FromColor(useFg ? _fg : _bg));
             FillTarget(useFg ? "Fill Foreground" : "Fill Background", col, "◧");
         }
 

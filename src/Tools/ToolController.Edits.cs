@@ -193,7 +193,7 @@ public sealed partial class ToolController
     // ---------------- gradient and bucket ----------------
 
     // On a mask the colours become greys of their luma, as the brushes paint there.
-    static uint Tone(Layer l, uint c) => l.EditMask && l.HasMask ? Px.WithAlpha(Masks.Gray((byte)Px.Clamp(Px.Luma(c))), Px.A(c)) : c;
+    internal static uint Tone(Layer l, uint c) => l.EditMask && l.HasMask ? Px.WithAlpha(Masks.Gray((byte)Px.Clamp(Px.Luma(c))), Px.A(c)) : c;
 
     void ApplyGradient(Document d)
     {
