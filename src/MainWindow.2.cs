@@ -523,12 +523,13 @@ namespace IxtaTor
             var d = _active!;
             if (!d.HasSelection) { Toast("Make a selection first"); return; }
             if (!int.TryParse(SkyDialog.Prompt(this, "Stroke selection", "Width (px) — uses the foreground color", "4"), out int wdt) || wdt <= 0) return;
-            Ctl.FinishPending();
+            // Strokes the edit target (the mask when it is edited, in grey) under the pixel-edit rules.
+            if (!Ctl.PrepareForPixelEdit(d.ActiveLayer)) return;
             var l = d.ActiveLayer!;
             var band = SelectionBand(d.Selection!, d.Width, d.Height, wdt);
-            uint col = Px.FromColor(_fg);
+            uint col = ToolController.Tone(l, Px.FromColor(_fg));
             var st = d.Capture();
-            var px = l.Pixels;
+            var px = l.Target;
             var o = new uint[px.Length];
             Parallel.For(0, o.Length, i =>
             {
@@ -537,7 +538,7 @@ namespace IxtaTor
                 // zero coverage are copied untouched.
                 o[i] = m == 0 ? px[i] : Px.Over(px[i], col, m / 255f);
             });
-            l.SetPixels(o, d.Width, d.Height);
+            l.SetTarget(o, true);
             Finish(d, l);
             d.Record("Stroke", st, "▢");
         }
