@@ -183,6 +183,7 @@ namespace IxtaTor
         void MoveLayer(int dir)
         {
             if (!RequireDoc() || _active!.ActiveLayer == null) return;
+            Ctl.FinishPending();
             var d = _active;
             int i = d.ActiveIndex;
             int j = i + dir;
@@ -199,6 +200,7 @@ namespace IxtaTor
         void MoveLayerTo(bool front)
         {
             if (!RequireDoc() || _active!.ActiveLayer == null) return;
+            Ctl.FinishPending();
             var d = _active;
             // Front is index 0 and back is the last index. A layer already at its target records
             // nothing.
@@ -214,6 +216,7 @@ namespace IxtaTor
         void RenameLayer(Layer l)
         {
             if (_active == null) return;
+            Ctl.FinishPending();
             string? n = SkyDialog.Prompt(this, "Rename layer", "Layer name", l.Name);
             // A cancelled, blank or unchanged name records nothing. The stored name is trimmed.
             if (string.IsNullOrWhiteSpace(n) || n.Trim() == l.Name) return;
@@ -296,6 +299,7 @@ namespace IxtaTor
         {
             var d = _active;
             if (d == null) return;
+            Ctl.FinishPending();
             var sel = new byte[d.Width * d.Height];
             var px = l.Pixels;
             // The mask is the layer's alpha byte (bits 24–31), so partly transparent pixels become
