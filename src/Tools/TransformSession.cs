@@ -120,11 +120,12 @@ public sealed class TransformSession
         // Layers from li+1 onward go into below, and 0..li-1 into above, so the active layer is in
         // neither.
         Compositor.Composite(doc.Layers, w, h, full, below, null, li + 1, int.MaxValue, doc.Groups);
+        // The enabled mask, applied to both preview parts below.
+        uint[]? mask = layer.Mask != null && layer.MaskEnabled ? layer.Mask : null;
         if (s.Remainder != null)
         {
             float op = (float)layer.Opacity;
             uint[] rem = s.Remainder;
-            uint[]? mask = layer.Mask != null && layer.MaskEnabled ? layer.Mask : null;
             Parallel.For(0, below.Length, i =>
             {
                 // Only remainder pixels with a nonzero top byte are blended. The layer opacity and
@@ -142,13 +143,12 @@ public sealed class TransformSession
         uint[] previewPx = s.FloatPx;
         // The mask is applied to the preview copy only. FloatPx stays unmasked, so Commit writes
         // raw pixels and the mask stays a separate layer property.
-        if (layer.Mask != null && layer.MaskEnabled)
+        if (mask != null)
         {
-            var m = layer.Mask;
             previewPx = new uint[s.FloatPx.Length];
             var fp = s.FloatPx;
             Parallel.For(0, fp.Length, i => previewPx[i] =
-                Px.WithAlpha(fp[i], Px.A(fp[i]) * Masks.Value(m[i]) / 255));
+                Px.WithAlpha(fp[i], Px.A(fp[i]) * Masks.Value(mask[i]) / 255));
         }
         s.Float = ToBitmap(previewPx, w, h);
         return s;
