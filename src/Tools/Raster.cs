@@ -1,13 +1,11 @@
 /*
  * Renders WPF drawings such as text and geometry offscreen at one pixel per unit and returns
  * straight-alpha uint pixel arrays, then composites such arrays with an optional per-pixel mask.
- * ToolGroup holds several tools under one key and remembers which of them is current.
  */
 using System;
 using System.Globalization;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using IxtaTor.Core;
@@ -94,23 +92,6 @@ namespace IxtaTor.Tools
                 o[i] = Px.Over(dst[i], s, k);
             });
             return o;
-        }
-    }
-
-    // ---------------- tool groups sharing one shortcut key ----------------
-    public sealed class ToolGroup
-    {
-        public string Id;
-        public Tool[] Tools;
-        public Tool Current;
-        public Key Key;
-        public ToolGroup(string id, Key key, params Tool[] tools)
-        {
-            Id = id;
-            Key = key;
-            Tools = tools;
-            // The first tool is current at construction; an empty tools array throws here.
-            Current = tools[0];
         }
     }
 }
