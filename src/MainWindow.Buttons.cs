@@ -20,7 +20,7 @@ namespace IxtaTor;
 
 public partial class MainWindow : Window, IEditorHost
 {
-    // ════════════════════════════ MENUS ══════════════════════════════════
+    // ════════════════════════════ BUTTONS ════════════════════════════════
     Button TaskBtn(string icon, string text, Action a, bool accent = false)
     {
         var sp = new StackPanel { Orientation = Orientation.Horizontal };

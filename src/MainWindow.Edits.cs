@@ -297,7 +297,7 @@ public partial class MainWindow : Window, IEditorHost
         }
     }
 
-    // ---- layer masks (stage 4) -------------------------------------------
+    // ---- layer masks -----------------------------------------------------
     /// <summary>Transform both buffers when the canvas is resized.</summary>
     private static void MapLayer(Layer l, Func<uint[], uint[]> f, int nw, int nh)
     {
@@ -491,7 +491,7 @@ public partial class MainWindow : Window, IEditorHost
         Toast(mask ? "Editing the mask — black hides, white reveals" : "Editing pixels");
     }
 
-    // ---- clipping + adjustment layers (stage 3) --------------------------
+    // ---- clipping + adjustment layers ------------------------------------
     private void ToggleClipping()
     {
         var l = ActiveLayerOrToast();
@@ -647,7 +647,7 @@ public partial class MainWindow : Window, IEditorHost
         doc.Record("Rasterize Layer", before, "▦");
     }
 
-    // ---- groups (stage 4a) ------------------------------------------------
+    // ---- groups -----------------------------------------------------------
     private void GroupActiveLayer()
     {
         var l = ActiveLayerOrToast();
@@ -717,7 +717,7 @@ public partial class MainWindow : Window, IEditorHost
         _active.Record(g.Visible ? "Hide Group" : "Show Group", before, "◉");
     }
 
-    // ---- content-aware fill + Photoshop compatibility (stage 5) -----------
+    // ---- content-aware fill + Photoshop compatibility ---------------------
     private void ContentAwareFill()
     {
         if (!EditableLayer())

@@ -12,7 +12,7 @@ namespace IxtaTor;
 
 public partial class MainWindow : Window, IEditorHost
 {
-    /// <summary>Moving Affinity layer menu (Layer ribbon & right-click): every verb appears only
+    /// <summary>Layer menu (Layer ribbon & right-click): every verb appears only
     /// when it applies, with its icon, accelerator, and live context label — no dead rows.</summary>
     ContextMenu BuildLayerMenu(Layer l)
     {
@@ -86,7 +86,7 @@ public partial class MainWindow : Window, IEditorHost
         else e.Handled = true; // stay in mask-edit, no mouseleave bounce
     }
 
-    /// <summary>Moving inline visibility/lock affordances (Affinity/PDN): the eye and padlock
+    /// <summary>Inline visibility/lock toggles: the eye and padlock
     /// columns at the row's left — one click toggles, no menu trip.</summary>
     void OnLayerEyeClick(object sender, RoutedEventArgs e)
     {
@@ -118,7 +118,7 @@ public partial class MainWindow : Window, IEditorHost
         _active.Record(l.Locked ? "Lock Layer" : "Unlock Layer", before, "🔒");
     }
 
-    // ── Navigator rect: viewport within the image (PDN window-power). ──
+    // ── Navigator rect: viewport within the image. ──
     Rect NavImageRect()
     {
         var doc = _active;

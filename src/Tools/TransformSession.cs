@@ -39,7 +39,7 @@ public sealed class TransformSession
     /// </summary>
     public double Sx = 1, Sy = 1, Angle;
     public Vector T;                // extra translation on top of the recentred scale/rotate
-    public bool Handles;            // whole layer (false) vs a selection (true)
+    public bool Handles;            // free transform with handles (true) vs a move or flip (false)
     public bool HadSelection;
     /// <summary>
     /// Canvas size at Begin; every buffer in Commit is sized from these.
