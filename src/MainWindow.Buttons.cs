@@ -5,8 +5,6 @@
  * run the given action.
  */
 using Microsoft.Win32;
-using Sd = IxtaTor.Core.SelectionOps;
-using F = IxtaTor.Core.Filters;
 using IxtaTor.Core;
 using IxtaTor.Tools;
 using IxtaTor.UI;

@@ -327,11 +327,11 @@ namespace IxtaTor
                 var rr = r;
                 Parallel.For(0, rr.Height, y =>
                 {
-                    for (int x2 = 0; x2 < rr.Width; x2++)
+                    for (int x = 0; x < rr.Width; x++)
                     {
                         // `oi` indexes the cropped buffer and `si` indexes the full-size selection
                         // mask.
-                        int oi = y * rr.Width + x2, si = (rr.Y + y) * d.Width + rr.X + x2;
+                        int oi = y * rr.Width + x, si = (rr.Y + y) * d.Width + rr.X + x;
                         int s = sel[si];
                         // A fully selected pixel is left as is. Otherwise alpha is scaled: alpha
                         // 200 at coverage 128 becomes 200*128/255 = 100.
@@ -526,11 +526,11 @@ namespace IxtaTor
             if (!EditableLayer()) return;
             var d = _active!;
             if (!d.HasSelection) { Toast("Make a selection first"); return; }
-            if (!int.TryParse(SkyDialog.Prompt(this, "Stroke selection", "Width (px) — uses the foreground color", "4"), out int wdt) || wdt <= 0) return;
+            if (!int.TryParse(SkyDialog.Prompt(this, "Stroke selection", "Width (px) — uses the foreground color", "4"), out int width) || width <= 0) return;
             // Strokes the edit target (the mask when it is edited, in grey) under the pixel-edit rules.
             if (!Ctl.PrepareForPixelEdit(d.ActiveLayer)) return;
             var l = d.ActiveLayer!;
-            var band = SelectionBand(d.Selection!, d.Width, d.Height, wdt);
+            var band = SelectionBand(d.Selection!, d.Width, d.Height, width);
             uint col = ToolController.Tone(l, Px.FromColor(_fg));
             var st = d.Capture();
             var px = l.Target;

@@ -177,26 +177,26 @@ public partial class MainWindow : Window, IEditorHost
         TaskBar.Visibility = Visibility.Visible;
         if (_active.HasSelection)
         {   // selection actions while a selection lives (crops affect the whole image with none)
-            lm("crop", "Crop to selection", CropToSelection);
-            lm("invert", "Invert", InvertSelection);
-            lm("bucket", "Fill", () => FillSelection(true));
-            lm("duplicate", "Layer via copy", LayerViaCopy);
+            AddTaskButton("crop", "Crop to selection", CropToSelection);
+            AddTaskButton("invert", "Invert", InvertSelection);
+            AddTaskButton("bucket", "Fill", () => FillSelection(true));
+            AddTaskButton("duplicate", "Layer via copy", LayerViaCopy);
             Sep();
-            lm("deselect", "Deselect", Ctl.Deselect);
+            AddTaskButton("deselect", "Deselect", Ctl.Deselect);
         }
         else
         {
-            // These two calls pass `intent: true`, so `lm` gives them the `IntentBtn` style.
-            lm("sparkle", "Auto enhance", AutoEnhance, intent: true);
-            lm("cutout", "Remove background", RemoveBackground, intent: true);
+            // These two calls pass `intent: true`, so `AddTaskButton` gives them the `IntentBtn` style.
+            AddTaskButton("sparkle", "Auto enhance", AutoEnhance, intent: true);
+            AddTaskButton("cutout", "Remove background", RemoveBackground, intent: true);
             Sep();
-            lm("image", "Add image", () => PlaceImage());
-            lm("transform", "Transform", Ctl.BeginFreeTransform);
-            lm("export", "Export", ExportDoc);
+            AddTaskButton("image", "Add image", () => PlaceImage());
+            AddTaskButton("transform", "Transform", Ctl.BeginFreeTransform);
+            AddTaskButton("export", "Export", ExportDoc);
         }
-        void lm(string key, string label, Action? act, bool disabled = false, bool intent = false)
+        void AddTaskButton(string key, string label, Action? act, bool disabled = false, bool intent = false)
         {
-            // `lm` never receives a `disabled` argument from these calls, so every task button is
+            // `AddTaskButton` never receives a `disabled` argument from these calls, so every task button is
             // built with `disabled` false.
             var btn = TaskBtn(key, label, act!);
             btn.IsEnabled = !disabled;

@@ -396,7 +396,7 @@ public partial class MainWindow : Window, IEditorHost
             var res = f(orig, d.Width, d.Height);
             // Masked combines the original and transformed buffers by the document selection, so
             // the function always sees the whole layer while only the selected area changes.
-            l.SetTarget(IxtaTor.Core.Filters.Masked(orig, res, d.Selection), true);
+            l.SetTarget(Filters.Masked(orig, res, d.Selection), true);
             Finish(d, l);
             // Recorded after Finish; with EditMask set, "Invert" is recorded as "Invert (mask)".
             // If f throws, nothing is recorded.

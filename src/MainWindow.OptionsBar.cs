@@ -317,7 +317,7 @@ public partial class MainWindow : Window, IEditorHost
         // LayerStyle each time.
         LayerStyle ls = orig ?? new LayerStyle();
 
-        var dlg = new UI.SkyDialog(this, "Layer style", null);
+        var dlg = new SkyDialog(this, "Layer style", null);
         var panel = new StackPanel { Width = 340 };
         var checks = new List<CheckBox>();
         // The checkbox order here must match the indexes 0–4 that Current reads.

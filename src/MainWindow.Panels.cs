@@ -226,7 +226,7 @@ public partial class MainWindow : IEditorHost
         // `ContextMenu` is null.
         LayerList.ContextMenu = new System.Windows.Controls.ContextMenu();   // replaced on open
         // Local helper that appends one icon button, in call order, to the layer button row.
-        void LB(string icon, string tip, Action act)
+        void AddLayerButton(string icon, string tip, Action act)
         {
             var b = new System.Windows.Controls.Button { Style = UIx.R<System.Windows.Style>("IconBtn"), Width = 30, Height = 28,
                 Content = new Ico(icon, 15), ToolTip = tip, Margin = new System.Windows.Thickness(2, 0, 0, 0) };
@@ -242,13 +242,13 @@ public partial class MainWindow : IEditorHost
         }
         // Passes 2 when the document has a selection and 0 otherwise, including when there is no
         // document.
-        LB("mask", "Add layer mask (from selection if there is one)", () => AddMask(_active?.HasSelection == true ? 2 : 0));
-        LB("up", "Move layer up", () => MoveLayer(-1));
-        LB("down", "Move layer down", () => MoveLayer(1));
-        LB("merge", "Merge down (Ctrl+E)", MergeDown);
-        LB("duplicate", "Duplicate layer (Ctrl+J)", DuplicateLayer);
-        LB("plus", "New layer (Ctrl+Shift+N)", NewLayer);
-        LB("trash", "Delete layer", DeleteLayer);
+        AddLayerButton("mask", "Add layer mask (from selection if there is one)", () => AddMask(_active?.HasSelection == true ? 2 : 0));
+        AddLayerButton("up", "Move layer up", () => MoveLayer(-1));
+        AddLayerButton("down", "Move layer down", () => MoveLayer(1));
+        AddLayerButton("merge", "Merge down (Ctrl+E)", MergeDown);
+        AddLayerButton("duplicate", "Duplicate layer (Ctrl+J)", DuplicateLayer);
+        AddLayerButton("plus", "New layer (Ctrl+Shift+N)", NewLayer);
+        AddLayerButton("trash", "Delete layer", DeleteLayer);
 
         HistoryList.SelectionChanged += (_, _) =>
         {
