@@ -97,7 +97,7 @@ namespace IxtaTor.Core
         /// Builds the parameter dictionary from key/value tuples; a repeated key makes ToDictionary
         /// throw.
         /// </summary>
-        public static Dictionary<string, double> D(params (string Item1, double Item2)[] items) => items.ToDictionary(i => i.Item1, i => i.Item2);
+        public static Dictionary<string, double> D(params (string Key, double Value)[] items) => items.ToDictionary(i => i.Key, i => i.Value);
 
         /// <summary>
         /// An unrecognised kind is shown under its raw kind string.

@@ -163,7 +163,7 @@ public static class Compositor
                 uint s = Px.Pack(255, (int)(aR * 255 + .5f), (int)(aG * 255 + .5f), (int)(aB * 255 + .5f));
                 uint r = e.Adj(s);
                 float ar = (r >> 16 & 255) * (1f / 255), ag = (r >> 8 & 255) * (1f / 255), ab = (r & 255) * (1f / 255);
-                if (e.Blend != 0) Blend(e.Blend, aR, aG, aB, ar, ag, ab, out ar, out ag, out ab);
+                if (e.Blend != BlendMode.Normal) Blend(e.Blend, aR, aG, aB, ar, ag, ab, out ar, out ag, out ab);
                 aR += (ar - aR) * a; aG += (ag - aG) * a; aB += (ab - aB) * a;
                 continue;
             }
@@ -178,7 +178,7 @@ public static class Compositor
             float sr = (px >> 16 & 255) * (1f / 255);
             float sg = (px >> 8 & 255) * (1f / 255);
             float sb = (px & 255) * (1f / 255);
-            if (e.Blend != 0 && acc > 0)
+            if (e.Blend != BlendMode.Normal && acc > 0)
             {
                 // Blend only where there is a backdrop: the blend result is mixed
                 // with the plain source colour in proportion to the backdrop's coverage.

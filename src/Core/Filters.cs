@@ -951,9 +951,9 @@ public static class Filters
             double V(int a, int b) => grid[(b & (G - 1)) * G + (a & (G - 1))];
             // Interpolates the grid values bilinearly at the smoothstepped fractions, giving a
             // value in 0..1.
-            var s = V(xi, yi) + (V(xi + 1, yi) - V(xi, yi)) * tx;
-            var es = V(xi, yi + 1) + (V(xi + 1, yi + 1) - V(xi, yi + 1)) * tx;
-            return (float)(s + (es - s) * ty);
+            var top = V(xi, yi) + (V(xi + 1, yi) - V(xi, yi)) * tx;
+            var bottom = V(xi, yi + 1) + (V(xi + 1, yi + 1) - V(xi, yi + 1)) * tx;
+            return (float)(top + (bottom - top) * ty);
         }
 
         var o = new uint[w * h];

@@ -312,7 +312,7 @@ public sealed class StrokeSession
                         // sharpen pushes away from it.
                         int sp = rect.X;               // snap stored only rect wide
                         int tp = rect.Y;
-                        double wt = 0, sa = 0, g = 0, bl = 0;
+                        double wt = 0, sumR = 0, sumG = 0, sumB = 0;
                         int cnt = 0;
                         for (int ky = -1; ky <= 1; ky++)
                             for (int kx = -1; kx <= 1; kx++)
@@ -323,7 +323,7 @@ public sealed class StrokeSession
                                 int ny = Math.Min(Math.Max(y - tp + ky, 0), rect.Height - 1);
                                 uint s = snap[ny * rect.Width + nx];
                                 double sA = Px.A(s);
-                                wt += sA; sa += Px.R(s) * sA; g += Px.G(s) * sA; bl += Px.B(s) * sA;
+                                wt += sA; sumR += Px.R(s) * sA; sumG += Px.G(s) * sA; sumB += Px.B(s) * sA;
                                 cnt++;
                             }
                         if (wt <= 0) continue;
@@ -331,7 +331,7 @@ public sealed class StrokeSession
                         // don't pull the average toward their hidden colour. The alpha is the
                         // plain mean of the nine samples, and a pixel whose nine neighbours are
                         // all transparent was skipped above.
-                        uint avg = Px.Pack(Px.Clamp(wt / cnt), Px.Clamp(sa / wt), Px.Clamp(g / wt), Px.Clamp(bl / wt));
+                        uint avg = Px.Pack(Px.Clamp(wt / cnt), Px.Clamp(sumR / wt), Px.Clamp(sumG / wt), Px.Clamp(sumB / wt));
                         if (_kind == StrokeKind.Blur) px[i] = Px.Lerp(orig, avg, a * op);
                         else
                         {

@@ -183,12 +183,12 @@ public static class Transforms
         if (x1 <= x0 || y1 <= y0) return o;
 
         // Strong downscale: pre-average with a true area filter and resample that.
-        // det ≈ the linear scale.
-        double detM = Math.Sqrt(Math.Abs(m.M11 * m.M22 - m.M12 * m.M21));
-        int pw = Math.Max(1, (int)(w * detM * 1.5)), ph = Math.Max(1, (int)(h * detM * 1.5));
+        // The square root of the determinant is the linear scale.
+        double scale = Math.Sqrt(Math.Abs(m.M11 * m.M22 - m.M12 * m.M21));
+        int pw = Math.Max(1, (int)(w * scale * 1.5)), ph = Math.Max(1, (int)(h * scale * 1.5));
         // Only while the pre-filter still shrinks the image: at 1×1 it cannot, and resampling
         // that would recurse for ever.
-        if (detM < 0.5 && (pw < w || ph < h))
+        if (scale < 0.5 && (pw < w || ph < h))
         {
             var pre = AreaDown(src, w, h, pw, ph);
             var back = new Matrix(w / (double)pw, 0, 0, h / (double)ph, 0, 0);

@@ -1,7 +1,5 @@
 using System.Buffers.Binary;
 using System.IO;
-using IxtaTor;
-using IxtaTor.Core;
 
 namespace IxtaTor.Core.Psd;
 
@@ -47,7 +45,7 @@ public static class PsdReader
         var globalsEnd = r.Pos + globalsLen;
 
         // ---- image resources (ICC profile, grid guides, …) ----
-        var mergedAlpha = false;
+        var mergedNotReal = false;
         var doc = new PsdDocData
         {
             SourceInfo = $"{PsdFormat.ModeName(mode)} {depth}-bit, {(psb ? "PSB" : "PSD")}",
@@ -62,7 +60,7 @@ public static class PsdReader
             var rdata = r.Bytes(Math.Min(resLen, globalsEnd - r.Pos));
             if ((resLen & 1) == 1 && r.Pos < globalsEnd) r.Skip(1);
             if (PsdFormat.SafeResources.Contains(id)) doc.Resources.Add((id, rdata));
-            if (id == 0x0421 && rdata.Length >= 5 && rdata[4] == 0) mergedAlpha = true;
+            if (id == 0x0421 && rdata.Length >= 5 && rdata[4] == 0) mergedNotReal = true;
             if (id == 0x040F && mode == 3) doc.Resources.Add((id, rdata));
         }
 
@@ -108,7 +106,7 @@ public static class PsdReader
         catch (Exception ex) { result.Warnings.Add("Merged image unreadable: " + ex.Message); }
         // A merged image the file marks as not real is dropped when layers exist; a composite-only
         // read skips the layers, so it drops it too and its caller composites the layers instead.
-        if (mergedAlpha && (raw.Count > 0 || compositeOnly)) composite = null;
+        if (mergedNotReal && (raw.Count > 0 || compositeOnly)) composite = null;
         result.Composite = composite;
 
         if (compositeOnly) return result;
@@ -158,7 +156,7 @@ public static class PsdReader
             foreach (var (id, len) in rec.Ch)
             {
                 if (len < 2) { r.Skip(len); continue; }
-                var after = r.Pos;
+                var start = r.Pos;
                 var comp = r.U16();
                 long w = (long)rec.Right - rec.Left, h = (long)rec.Bottom - rec.Top;
                 if (id == -2 && rec.Mask != null) { w = (long)rec.Mask.R - rec.Mask.L; h = (long)rec.Mask.B - rec.Mask.T; }
@@ -173,7 +171,7 @@ public static class PsdReader
                     }
                 }
                 catch (Exception ex) { warnings.Add($"Layer “{rec.Name}” channel {id}: {ex.Message}"); }
-                r.Pos = after + len;
+                r.Pos = start + len;
             }
         }
         return raw;
@@ -196,7 +194,7 @@ public static class PsdReader
         var maskLen = r.U32();
         if (maskLen > 0)
         {
-            var ms = r.Pos;
+            var maskStart = r.Pos;
             var m = new MaskInfo { T = r.I32(), L = r.I32(), B = r.I32(), R = r.I32(), Def = r.U8(), Flags = r.U8() };
             if (maskLen >= 36)
             {
@@ -205,7 +203,7 @@ public static class PsdReader
                 m.HasReal = true;
             }
             rec.Mask = m;
-            r.Pos = ms + maskLen;
+            r.Pos = maskStart + maskLen;
         }
         var rangesLen = r.U32();
         r.Skip(rangesLen);

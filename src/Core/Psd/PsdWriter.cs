@@ -94,7 +94,7 @@ public static class PsdWriter
         BeWriter bw = new((int)Math.Min(Array.MaxLength, (long)w * h * 4 + (1 << 20)));
         // Header: signature, version 1, six reserved bytes, 3 or 4 channels, then height, width, 8
         // bits per channel and colour mode 3 (RGB).
-        bw.Sig("8BPS"); bw.U16(1); bw.Zeros(6); bw.U16((ushort)(alpha ? 4 : 3));
+        bw.Sig("8BPS"); bw.U16(1); bw.Zeros(6); bw.U16(alpha ? 4 : 3);
         bw.U32((uint)h); bw.U32((uint)w); bw.U16(8); bw.U16(3);
 
         bw.U32(0); // colour mode data
@@ -269,16 +269,16 @@ public static class PsdWriter
             // Mask pixels equal to the edge value need not be stored. The stored rectangle is the
             // bounding box of pixels that differ from it.
             byte edge = Masks.EdgeValue(l.Mask, w, h);
-            int mi = w, mj = h, xr = -1, yr = -1;
+            int minX = w, minY = h, maxX = -1, maxY = -1;
             for (int y = 0; y < h; y++) for (int x = 0; x < w; x++) if (Masks.Value(l.Mask[y * w + x]) is byte v && v != edge)
-            { if (x < mi) mi = x; if (x > xr) xr = x; if (y < mj) mj = y; yr = y; }
+            { if (x < minX) minX = x; if (x > maxX) maxX = x; if (y < minY) minY = y; maxY = y; }
             BeWriter mr = new(24);
-            if (xr >= 0)
+            if (maxX >= 0)
             {
-                int mw = xr - mi + 1, mh = yr - mj + 1;
-                mr.I32(mj); mr.I32(mi); mr.I32(yr + 1); mr.I32(xr + 1);
+                int mw = maxX - minX + 1, mh = maxY - minY + 1;
+                mr.I32(minY); mr.I32(minX); mr.I32(maxY + 1); mr.I32(maxX + 1);
                 byte[] plane = new byte[mw * mh];
-                for (int y = 0; y < mh; y++) for (int x = 0; x < mw; x++) plane[y * mw + x] = Masks.Value(l.Mask[(mj + y) * w + mi + x]);
+                for (int y = 0; y < mh; y++) for (int x = 0; x < mw; x++) plane[y * mw + x] = Masks.Value(l.Mask[(minY + y) * w + minX + x]);
                 r.Channels.Add((-2, Rle(plane, mw, mh)));
             }
             else { mr.I32(0); mr.I32(0); mr.I32(0); mr.I32(0); r.Channels.Add((-2, new byte[2])); }
