@@ -90,7 +90,7 @@ public partial class MainWindow : Window, IEditorHost
             var thumb = new Border { CornerRadius = new CornerRadius(5) };
             // The converter wraps a `BitmapSource` thumbnail in a filling `ImageBrush`. Any other
             // value yields null, leaving the checkerboard of `thumbBase` showing.
-            thumb.SetBinding(Border.BackgroundProperty, new System.Windows.Data.Binding(nameof(Document.Thumbnail)) { Source = d, Converter = new FuncConverter(v => v is System.Windows.Media.Imaging.BitmapSource bs ? (object)new ImageBrush(bs) { Stretch = Stretch.UniformToFill } : null) });
+            thumb.SetBinding(Border.BackgroundProperty, new System.Windows.Data.Binding(nameof(Document.Thumbnail)) { Source = d, Converter = new FuncConverter(v => v is BitmapSource bs ? (object)new ImageBrush(bs) { Stretch = Stretch.UniformToFill } : null) });
             thumbBase.Child = thumb;
 
             var title = new TextBlock { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(9, 0, 6, 0), FontSize = 12.5, MaxWidth = 220, TextTrimming = TextTrimming.CharacterEllipsis, Foreground = UIx.R<Brush>(isActive ? "Text" : "Text2") };
@@ -108,9 +108,9 @@ public partial class MainWindow : Window, IEditorHost
                 Margin = new Thickness(0, 0, 4, 0),
                 CornerRadius = new CornerRadius(10, 10, 0, 0),
                 Background = UIx.R<Brush>(isActive ? "Bg2" : "Bg0"),
-                BorderBrush = isActive ? UIx.R<Brush>("AccentGradH") : System.Windows.Media.Brushes.Transparent,
+                BorderBrush = isActive ? UIx.R<Brush>("AccentGradH") : Brushes.Transparent,
                 BorderThickness = new Thickness(0, 2, 0, 0),
-                Cursor = System.Windows.Input.Cursors.Hand,
+                Cursor = Cursors.Hand,
                 ToolTip = d.FilePath ?? d.Title,
                 Child = row
             };

@@ -73,7 +73,7 @@ public partial class MainWindow : Window, IEditorHost
         _clipPx = px; _clipW = r.Width; _clipH = r.Height; _clipX = r.X; _clipY = r.Y;           // original area, reusable by Paste
         try
         {
-            var d = new System.Windows.DataObject();
+            var d = new DataObject();
             var ms = new MemoryStream(ImageIO.EncodePng(px, r.Width, r.Height));
             d.SetData("PNG", ms);                                                  // real PNG for other apps
             d.SetImage(ImageIO.ToBitmapSource(px, r.Width, r.Height));             // bitmap as fallback

@@ -117,7 +117,7 @@ public partial class MainWindow : Window, IEditorHost
             {
                 var path = p;
                 // The header shows only the file name, while the click opens the full stored path.
-                recent.Items.Add(M(System.IO.Path.GetFileName(p), () => OpenPath(path)));
+                recent.Items.Add(M(Path.GetFileName(p), () => OpenPath(path)));
             }
             recent.Items.Add(S());
             // After the store is cleared, the entire menu bar is rebuilt so the Open recent item

@@ -10,7 +10,11 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Input;
+using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using IxtaTor.Core;
 using IxtaTor.Tools;
@@ -36,12 +40,12 @@ public partial class MainWindow : IEditorHost
             // Each loop pass has its own `color24`, so every dot's two handlers capture that dot's
             // colour and not the last one parsed.
             Px.TryParseHex(hex, out var color24);
-            var dot = new System.Windows.Controls.Border
+            var dot = new Border
             {
-                Width = 14, Height = 14, CornerRadius = new System.Windows.CornerRadius(7),
-                Background = new System.Windows.Media.SolidColorBrush(color24),
-                Margin = new System.Windows.Thickness(3, 0, 0, 0), Cursor = System.Windows.Input.Cursors.Hand,
-                BorderBrush = UIx.R<System.Windows.Media.Brush>("Line2"), BorderThickness = new System.Windows.Thickness(1),
+                Width = 14, Height = 14, CornerRadius = new CornerRadius(7),
+                Background = new SolidColorBrush(color24),
+                Margin = new Thickness(3, 0, 0, 0), Cursor = Cursors.Hand,
+                BorderBrush = UIx.R<Brush>("Line2"), BorderThickness = new Thickness(1),
                 ToolTip = "#" + hex + " — click: foreground · right-click: background"
             };
             // Both buttons set a colour, but the picker is only updated by a left-click when
@@ -56,9 +60,9 @@ public partial class MainWindow : IEditorHost
         BuildTabStrip(TopTabs, new[] { ("navigator", "Navigator"), ("sliders", "Adjust"), ("levels", "Histogram") },
             i =>
             {
-                NavigatorPane.Visibility = i == 0 ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
-                AdjustPane.Visibility = i == 1 ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
-                HistoPane.Visibility = i == 2 ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+                NavigatorPane.Visibility = i == 0 ? Visibility.Visible : Visibility.Collapsed;
+                AdjustPane.Visibility = i == 1 ? Visibility.Visible : Visibility.Collapsed;
+                HistoPane.Visibility = i == 2 ? Visibility.Visible : Visibility.Collapsed;
                 if (i == 2) Histo.Update(_active?.Flat);
             });
         BuildTabStrip(BottomTabs, new[] { ("layers", "Layers"), ("history", "History") },
@@ -66,8 +70,8 @@ public partial class MainWindow : IEditorHost
             {
                 // Re-syncing after the switch matters because `SyncHistorySelection` only scrolls
                 // while the history list is visible.
-                LayersPane.Visibility = i == 0 ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
-                HistoryList.Visibility = i == 1 ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+                LayersPane.Visibility = i == 0 ? Visibility.Visible : Visibility.Collapsed;
+                HistoryList.Visibility = i == 1 ? Visibility.Visible : Visibility.Collapsed;
                 SyncHistorySelection();
             });
 
@@ -94,14 +98,14 @@ public partial class MainWindow : IEditorHost
             ("cutout", "Remove BG", (Action)RemoveBackground)
         })
         {
-            var inner = new System.Windows.Controls.StackPanel();
-            inner.Children.Add(new Ico(icon, 20) { HorizontalAlignment = System.Windows.HorizontalAlignment.Center });
-            inner.Children.Add(new System.Windows.Controls.TextBlock { Text = label, FontSize = 10.5, HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
-                Margin = new System.Windows.Thickness(0, 5, 0, 0), TextTrimming = System.Windows.TextTrimming.CharacterEllipsis });
+            var inner = new StackPanel();
+            inner.Children.Add(new Ico(icon, 20) { HorizontalAlignment = HorizontalAlignment.Center });
+            inner.Children.Add(new TextBlock { Text = label, FontSize = 10.5, HorizontalAlignment = HorizontalAlignment.Center,
+                Margin = new Thickness(0, 5, 0, 0), TextTrimming = TextTrimming.CharacterEllipsis });
             // Icons outside the five-name list are adjustment-layer entries; this flag only
             // changes the tooltip text.
             bool isAdjustment = Array.IndexOf(new[] { "temp", "shadows", "sepia", "sparkle", "cutout" }, icon) < 0;
-            var b = new System.Windows.Controls.Button { Content = inner, Style = UIx.R<System.Windows.Style>("Ghost"), Padding = new System.Windows.Thickness(2, 8, 2, 6), Margin = new System.Windows.Thickness(1),
+            var b = new Button { Content = inner, Style = UIx.R<Style>("Ghost"), Padding = new Thickness(2, 8, 2, 6), Margin = new Thickness(1),
                 ToolTip = isAdjustment ? "New " + label + " adjustment layer (non-destructive)" : label + " — applies to the current layer" };
             b.Click += (_, _) => action();
             AdjustWrap.Children.Add(b);
@@ -120,7 +124,7 @@ public partial class MainWindow : IEditorHost
             if (_navSync || _active == null) return;
             // The slider value v maps exponentially to a zoom of 0.01·6400^v about the canvas
             // centre: v=0 gives 0.01, v=0.5 gives 0.8, and v=1 gives 64.
-            Canvas.ZoomAt(new System.Windows.Point(Canvas.ActualWidth / 2, Canvas.ActualHeight / 2), 0.01 * Math.Pow(6400, e.NewValue));
+            Canvas.ZoomAt(new Point(Canvas.ActualWidth / 2, Canvas.ActualHeight / 2), 0.01 * Math.Pow(6400, e.NewValue));
         };
         _blendButton = UIx.DropButton("Normal", BuildBlendMenu, 130);
         _blendButton.Height = 30;
@@ -155,7 +159,7 @@ public partial class MainWindow : IEditorHost
         };
         LayerList.MouseDoubleClick += (_, e) =>
         {
-            var li = ItemUnder(e.OriginalSource as System.Windows.DependencyObject);
+            var li = ItemUnder(e.OriginalSource as DependencyObject);
             if (li == null) return;
             // Adjustment layers are checked before text layers; anything else is renamed, and a
             // double-click outside any row does nothing.
@@ -169,11 +173,11 @@ public partial class MainWindow : IEditorHost
             // The press point and row are kept so `PreviewMouseMove` can decide whether a drag has
             // begun.
             _layerDragStart = e.GetPosition(LayerList);
-            _layerDragItem = ItemUnder(e.OriginalSource as System.Windows.DependencyObject);
+            _layerDragItem = ItemUnder(e.OriginalSource as DependencyObject);
             // Ctrl+click on a row's thumbnail image selects that layer's pixels and is marked
             // handled, so the list doesn't react to that press.
-            if (System.Windows.Input.Keyboard.Modifiers.HasFlag(System.Windows.Input.ModifierKeys.Control)
-                && _layerDragItem != null && IsInThumb(e.OriginalSource as System.Windows.DependencyObject))
+            if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control)
+                && _layerDragItem != null && IsInThumb(e.OriginalSource as DependencyObject))
             {
                 SelectLayerPixels(_layerDragItem);   // Ctrl+click a thumbnail = select its pixels
                 e.Handled = true;
@@ -181,23 +185,23 @@ public partial class MainWindow : IEditorHost
         };
         LayerList.PreviewMouseMove += (_, e) =>
         {
-            if (e.LeftButton != System.Windows.Input.MouseButtonState.Pressed || _layerDragItem == null) return;
+            if (e.LeftButton != MouseButtonState.Pressed || _layerDragItem == null) return;
             // A drag starts only after more than 6 px of vertical travel: 5 px does nothing, 7 px
             // starts it. Moves over a Button are ignored so the row buttons still click.
-            if (Math.Abs(e.GetPosition(LayerList).Y - _layerDragStart.Y) <= 6 || e.OriginalSource is System.Windows.Controls.Button) return;
+            if (Math.Abs(e.GetPosition(LayerList).Y - _layerDragStart.Y) <= 6 || e.OriginalSource is Button) return;
             // The pending item is cleared before `DoDragDrop`, so the same press can't start a
             // second drag.
             var item = _layerDragItem; _layerDragItem = null;
-            System.Windows.DragDrop.DoDragDrop(LayerList, new System.Windows.DataObject(typeof(Layer), item), System.Windows.DragDropEffects.Move);
+            DragDrop.DoDragDrop(LayerList, new DataObject(typeof(Layer), item), DragDropEffects.Move);
         };
         LayerList.AllowDrop = true;
         // Only a `Layer` payload is accepted, and only as a move.
-        LayerList.DragOver += (_, e) => { e.Effects = e.Data.GetDataPresent(typeof(Layer)) ? System.Windows.DragDropEffects.Move : System.Windows.DragDropEffects.None; e.Handled = true; };
+        LayerList.DragOver += (_, e) => { e.Effects = e.Data.GetDataPresent(typeof(Layer)) ? DragDropEffects.Move : DragDropEffects.None; e.Handled = true; };
         LayerList.Drop += (_, e) =>
         {
             e.Handled = true;
             if (_active is not { } doc || e.Data.GetData(typeof(Layer)) is not Layer dragged) return;
-            var target = ItemUnder(e.OriginalSource as System.Windows.DependencyObject);
+            var target = ItemUnder(e.OriginalSource as DependencyObject);
             int from = doc.Layers.IndexOf(dragged);
             // Dropping below the rows (no target) moves to the last index. With 4 layers, dragging
             // index 1 there gives to=3. Unknown layers or from==to add no history entry.
@@ -215,7 +219,7 @@ public partial class MainWindow : IEditorHost
         };
         LayerList.ContextMenuOpening += (_, e) =>
         {
-            var li = ItemUnder(e.OriginalSource as System.Windows.DependencyObject);
+            var li = ItemUnder(e.OriginalSource as DependencyObject);
             // Right-clicking outside a row, or with no document, suppresses the menu; otherwise
             // the row becomes active first and the menu is rebuilt for it.
             if (li == null || _active == null) { e.Handled = true; return; }
@@ -224,20 +228,20 @@ public partial class MainWindow : IEditorHost
         };
         // A placeholder menu is set so WPF raises `ContextMenuOpening`, which it doesn't do while
         // `ContextMenu` is null.
-        LayerList.ContextMenu = new System.Windows.Controls.ContextMenu();   // replaced on open
+        LayerList.ContextMenu = new ContextMenu();   // replaced on open
         // Local helper that appends one icon button, in call order, to the layer button row.
         void AddLayerButton(string icon, string tip, Action act)
         {
-            var b = new System.Windows.Controls.Button { Style = UIx.R<System.Windows.Style>("IconBtn"), Width = 30, Height = 28,
-                Content = new Ico(icon, 15), ToolTip = tip, Margin = new System.Windows.Thickness(2, 0, 0, 0) };
+            var b = new Button { Style = UIx.R<Style>("IconBtn"), Width = 30, Height = 28,
+                Content = new Ico(icon, 15), ToolTip = tip, Margin = new Thickness(2, 0, 0, 0) };
             b.Click += (_, _) => act();
             LayerButtons.Children.Add(b);
         }
         {   // dropdown for new adjustment layers
-            var b = new System.Windows.Controls.Button { Style = UIx.R<System.Windows.Style>("IconBtn"), Width = 30, Height = 28,
-                Content = new Ico("adjlayer", 15), ToolTip = "New adjustment layer", Margin = new System.Windows.Thickness(2, 0, 0, 0) };
+            var b = new Button { Style = UIx.R<Style>("IconBtn"), Width = 30, Height = 28,
+                Content = new Ico("adjlayer", 15), ToolTip = "New adjustment layer", Margin = new Thickness(2, 0, 0, 0) };
             // The menu is rebuilt on each click and opened above the button.
-            b.Click += (_, _) => { var m = AdjustmentLayerMenu(); m.PlacementTarget = b; m.Placement = System.Windows.Controls.Primitives.PlacementMode.Top; m.IsOpen = true; };
+            b.Click += (_, _) => { var m = AdjustmentLayerMenu(); m.PlacementTarget = b; m.Placement = PlacementMode.Top; m.IsOpen = true; };
             LayerButtons.Children.Add(b);
         }
         // Passes 2 when the document has a selection and 0 otherwise, including when there is no
@@ -267,17 +271,17 @@ public partial class MainWindow : IEditorHost
     /// Builds toggle buttons that act as one radio group; the first starts checked, but `onSelect`
     /// isn't called at build time, so panes keep their initial visibility until a click.
     /// </summary>
-    private void BuildTabStrip(System.Windows.Controls.StackPanel host, (string icon, string label)[] tabs, Action<int> onSelect)
+    private void BuildTabStrip(StackPanel host, (string icon, string label)[] tabs, Action<int> onSelect)
     {
         var toggles = new List<ToggleButton>();
         for (int i = 0; i < tabs.Length; i++)
         {
             // `idx` copies the shared `for` variable so each click handler keeps its own index.
             int idx = i;
-            var content = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
-            content.Children.Add(new Ico(tabs[i].icon, 14) { Margin = new System.Windows.Thickness(0, 0, 6, 0) });
-            content.Children.Add(new System.Windows.Controls.TextBlock { Text = tabs[i].label, FontSize = 12, FontWeight = System.Windows.FontWeights.SemiBold });
-            var tb = new ToggleButton { Content = content, Style = UIx.R<System.Windows.Style>("Segment"), IsChecked = i == 0, Margin = new System.Windows.Thickness(0, 0, 4, 0), Padding = new System.Windows.Thickness(9, 4, 10, 4) };
+            var content = new StackPanel { Orientation = Orientation.Horizontal };
+            content.Children.Add(new Ico(tabs[i].icon, 14) { Margin = new Thickness(0, 0, 6, 0) });
+            content.Children.Add(new TextBlock { Text = tabs[i].label, FontSize = 12, FontWeight = FontWeights.SemiBold });
+            var tb = new ToggleButton { Content = content, Style = UIx.R<Style>("Segment"), IsChecked = i == 0, Margin = new Thickness(0, 0, 4, 0), Padding = new Thickness(9, 4, 10, 4) };
             // Sets every toggle from scratch, so a click on the already checked tab, which would
             // untoggle it, leaves it checked.
             tb.Click += (_, _) => { foreach (var t in toggles) t.IsChecked = ReferenceEquals(t, tb); onSelect(idx); };
@@ -291,21 +295,21 @@ public partial class MainWindow : IEditorHost
     /// when outside a row. Visual and Visual3D nodes go through `VisualTreeHelper`, and other nodes
     /// such as text runs go through `LogicalTreeHelper`, which they need.
     /// </summary>
-    private static Layer? ItemUnder(System.Windows.DependencyObject? src)
+    private static Layer? ItemUnder(DependencyObject? src)
     {
-        while (src != null && src is not System.Windows.Controls.ListBoxItem)
-            src = src is System.Windows.Media.Visual || src is Visual3D ? System.Windows.Media.VisualTreeHelper.GetParent(src) : System.Windows.LogicalTreeHelper.GetParent(src);
-        return (src as System.Windows.Controls.ListBoxItem)?.DataContext as Layer;
+        while (src != null && src is not ListBoxItem)
+            src = src is Visual || src is Visual3D ? VisualTreeHelper.GetParent(src) : LogicalTreeHelper.GetParent(src);
+        return (src as ListBoxItem)?.DataContext as Layer;
     }
 
     /// <summary>Is the hit inside the layer row's thumbnail (as opposed to the name/buttons)?</summary>
-    private static bool IsInThumb(System.Windows.DependencyObject? src)
+    private static bool IsInThumb(DependencyObject? src)
     {
         // The walk stops at the row, so only an `Image` inside this row counts.
-        while (src != null && src is not System.Windows.Controls.ListBoxItem)
+        while (src != null && src is not ListBoxItem)
         {
-            if (src is System.Windows.Controls.Image) return true;
-            src = src is System.Windows.Media.Visual ? System.Windows.Media.VisualTreeHelper.GetParent(src) : System.Windows.LogicalTreeHelper.GetParent(src);
+            if (src is Image) return true;
+            src = src is Visual ? VisualTreeHelper.GetParent(src) : LogicalTreeHelper.GetParent(src);
         }
         return false;
     }
@@ -348,16 +352,16 @@ public partial class MainWindow : IEditorHost
     }
 
     // ---- context menus & history -----------------------------------------
-    private System.Windows.Controls.ContextMenu BuildBlendMenu()
+    private ContextMenu BuildBlendMenu()
     {
-        var menu = new System.Windows.Controls.ContextMenu();
+        var menu = new ContextMenu();
         // Without an active layer the default mode is marked as current.
         var cur = _active?.ActiveLayer?.Blend ?? default;
         bool firstGroup = true;
         foreach (var group in BlendModeInfo.Groups)
         {
             // Separators go between groups, never before the first.
-            if (!firstGroup) menu.Items.Add(new System.Windows.Controls.Separator());
+            if (!firstGroup) menu.Items.Add(new Separator());
             firstGroup = false;
             foreach (var mode in group)
             {

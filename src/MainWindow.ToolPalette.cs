@@ -80,25 +80,25 @@ public partial class MainWindow : Window, IEditorHost
     void BuildColorWell()
     {
         var col = new Grid { Width = 46, Height = 46 };
-        _bgSwatch = new Border { Width = 28, Height = 28, CornerRadius = new CornerRadius(8), BorderBrush = UIx.R<Brush>("Line2"), BorderThickness = new Thickness(2), HorizontalAlignment = System.Windows.HorizontalAlignment.Right, VerticalAlignment = System.Windows.VerticalAlignment.Bottom, Cursor = System.Windows.Input.Cursors.Hand, ToolTip = "Background color" };
-        _fgSwatch = new Border { Width = 28, Height = 28, CornerRadius = new CornerRadius(8), BorderBrush = System.Windows.Media.Brushes.White, BorderThickness = new Thickness(2), HorizontalAlignment = System.Windows.HorizontalAlignment.Left, VerticalAlignment = System.Windows.VerticalAlignment.Top, Cursor = System.Windows.Input.Cursors.Hand, ToolTip = "Foreground color", Effect = UIx.R<System.Windows.Media.Effects.Effect>("ShadowSmall") };
+        _bgSwatch = new Border { Width = 28, Height = 28, CornerRadius = new CornerRadius(8), BorderBrush = UIx.R<Brush>("Line2"), BorderThickness = new Thickness(2), HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom, Cursor = System.Windows.Input.Cursors.Hand, ToolTip = "Background color" };
+        _fgSwatch = new Border { Width = 28, Height = 28, CornerRadius = new CornerRadius(8), BorderBrush = Brushes.White, BorderThickness = new Thickness(2), HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top, Cursor = System.Windows.Input.Cursors.Hand, ToolTip = "Foreground color", Effect = UIx.R<System.Windows.Media.Effects.Effect>("ShadowSmall") };
         _fgSwatch.MouseLeftButtonDown += (_, _) => { _editingBg = false; Picker.SetColor(_fg); UpdateColorWell(); };
         _bgSwatch.MouseLeftButtonDown += (_, _) => { _editingBg = true; Picker.SetColor(_bg); UpdateColorWell(); };
         col.Children.Add(_bgSwatch); col.Children.Add(_fgSwatch);
         ColorWell.Children.Add(col);
-        var row = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Margin = new Thickness(0, 6, 0, 0) };
+        var row = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 6, 0, 0) };
         var sw = new Button { Style = UIx.R<Style>("IconBtn"), Width = 22, Height = 22, Content = new Ico("swap", 13), ToolTip = "Swap colors (X)" };
         // After the swap the Picker reloads the slot being edited. For example, with red
         // foreground, blue background and foreground selected, the Picker then shows blue.
         sw.Click += (_, _) => { var t = _fg; SetFg(_bg); SetBg(t); Picker.SetColor(_editingBg ? _bg : _fg); };
         var rst = new Button { Style = UIx.R<Style>("IconBtn"), Width = 22, Height = 22, ToolTip = "Default colors (D)" };
         var dg = new Grid { Width = 12, Height = 12 };
-        dg.Children.Add(new System.Windows.Shapes.Rectangle { Width=8,Height=8,Fill=System.Windows.Media.Brushes.White, HorizontalAlignment=System.Windows.HorizontalAlignment.Right,VerticalAlignment=System.Windows.VerticalAlignment.Bottom});
-        dg.Children.Add(new System.Windows.Shapes.Rectangle { Width=8,Height=8,Fill=System.Windows.Media.Brushes.Black,Stroke=System.Windows.Media.Brushes.White,StrokeThickness=1, HorizontalAlignment=System.Windows.HorizontalAlignment.Left,VerticalAlignment=System.Windows.VerticalAlignment.Top});
+        dg.Children.Add(new System.Windows.Shapes.Rectangle { Width=8,Height=8,Fill=Brushes.White, HorizontalAlignment=HorizontalAlignment.Right,VerticalAlignment=VerticalAlignment.Bottom});
+        dg.Children.Add(new System.Windows.Shapes.Rectangle { Width=8,Height=8,Fill=Brushes.Black,Stroke=Brushes.White,StrokeThickness=1, HorizontalAlignment=HorizontalAlignment.Left,VerticalAlignment=VerticalAlignment.Top});
         rst.Content = dg;
         // Resets to black foreground and white background, then re-syncs the Picker in the same
         // way as the swap button.
-        rst.Click += (_, _) => { SetFg(System.Windows.Media.Colors.Black); SetBg(System.Windows.Media.Colors.White); Picker.SetColor(_editingBg ? _bg : _fg); };
+        rst.Click += (_, _) => { SetFg(Colors.Black); SetBg(Colors.White); Picker.SetColor(_editingBg ? _bg : _fg); };
         row.Children.Add(rst); row.Children.Add(sw);
         ColorWell.Children.Add(row);
         UpdateColorWell();
@@ -113,8 +113,8 @@ public partial class MainWindow : Window, IEditorHost
         if (_fgSwatch == null) return;
         _fgSwatch.Background = new SolidColorBrush(_fg);
         _bgSwatch!.Background = new SolidColorBrush(_bg);
-        _fgSwatch.BorderBrush = _editingBg ? UIx.R<Brush>("Line2") : System.Windows.Media.Brushes.White;
-        _bgSwatch.BorderBrush = _editingBg ? System.Windows.Media.Brushes.White : UIx.R<Brush>("Line2");
+        _fgSwatch.BorderBrush = _editingBg ? UIx.R<Brush>("Line2") : Brushes.White;
+        _bgSwatch.BorderBrush = _editingBg ? Brushes.White : UIx.R<Brush>("Line2");
         Panel.SetZIndex(_fgSwatch, _editingBg ? 0 : 1);
         Panel.SetZIndex(_bgSwatch, _editingBg ? 1 : 0);
     }

@@ -53,5 +53,5 @@ public sealed class DocState
 
     public byte[] Sel;
 
-    public System.Collections.Generic.Dictionary<string, GroupInfo> Groups;
+    public Dictionary<string, GroupInfo> Groups;
 }

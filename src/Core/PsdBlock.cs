@@ -44,7 +44,7 @@ namespace IxtaTor.Core
         public bool HasEffects => Blocks.Any(b => EffectKeys.Contains(b.Key));
 
         // Layer-style effect keys.
-        private static readonly System.Collections.Generic.HashSet<string> EffectKeys = new() { "lfx2", "lrFX", "lmfx" };
+        private static readonly HashSet<string> EffectKeys = new() { "lfx2", "lrFX", "lmfx" };
 
         // FNV-1a over the pixel words and then the mask words; a missing array
         // mixes in one sentinel word.

@@ -157,7 +157,7 @@ public sealed class TransformSession
     static WriteableBitmap ToBitmap(uint[] px, int w, int h)
     {
         // Pbgra32 holds premultiplied colour, so the pixels are written through WritePremul.
-        var wb = new WriteableBitmap(w, h, 96, 96, System.Windows.Media.PixelFormats.Pbgra32, null);
+        var wb = new WriteableBitmap(w, h, 96, 96, PixelFormats.Pbgra32, null);
         // Locking the back buffer is needed before writing to it and marking a dirty rect; Unlock
         // then lets WPF present the new content.
         wb.Lock();

@@ -88,7 +88,7 @@ public static class AdjustDialog
                     var ce = new CurvesEditor
                     {
                         Width = 340, Height = 300, Margin = new Thickness(0, 0, 0, 10),
-                        Histogram = histSrc != null ? Core.Adjustments.LumaHistogram(histSrc) : null
+                        Histogram = histSrc != null ? Adjustments.LumaHistogram(histSrc) : null
                     };
                     // A curve with fewer than two points is ignored and the editor keeps its own
                     // starting points.

@@ -41,12 +41,12 @@ public static class CanvasSizeDialog
         grid.Children.Add(b);
         body.Children.Add(grid);
 
-        body.Children.Add(new System.Windows.Controls.TextBlock { Text = "Anchor", Foreground = R<System.Windows.Media.Brush>("Text3"), FontSize = 12, Margin = new Thickness(0, 16, 0, 6) });
+        body.Children.Add(new System.Windows.Controls.TextBlock { Text = "Anchor", Foreground = R<Brush>("Text3"), FontSize = 12, Margin = new Thickness(0, 16, 0, 6) });
         // The anchor starts at the centre cell (1,1), which matches the button checked at creation
         // below.
         int ax = 1, ay = 1;
-        var anchorGrid = new UniformGrid { Rows = 3, Columns = 3, Width = 114, Height = 114, HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
-        var anchors = new System.Collections.Generic.List<ToggleButton>();
+        var anchorGrid = new UniformGrid { Rows = 3, Columns = 3, Width = 114, Height = 114, HorizontalAlignment = HorizontalAlignment.Left };
+        var anchors = new List<ToggleButton>();
         for (int yy = 0; yy < 3; yy++)
             for (int xx = 0; xx < 3; xx++)
             {
@@ -55,7 +55,7 @@ public static class CanvasSizeDialog
                 int xx_ = xx, yy_ = yy;
                 var btn = new ToggleButton { Style = R<Style>("Secondary"), Margin = new Thickness(2), Padding = new Thickness(0),
                     IsChecked = xx == 1 && yy == 1,
-                    Content = new System.Windows.Shapes.Ellipse { Width = 8, Height = 8, Fill = R<System.Windows.Media.Brush>("Text2") } };
+                    Content = new System.Windows.Shapes.Ellipse { Width = 8, Height = 8, Fill = R<Brush>("Text2") } };
                 // A ToggleButton flips itself before Click fires, so clicking the checked cell
                 // would uncheck it; this loop re-checks the clicked button and clears the rest,
                 // which keeps exactly one checked.
@@ -65,12 +65,12 @@ public static class CanvasSizeDialog
             }
         body.Children.Add(anchorGrid);
 
-        body.Children.Add(new System.Windows.Controls.TextBlock { Text = "New area", Foreground = R<System.Windows.Media.Brush>("Text3"), FontSize = 12, Margin = new Thickness(0, 16, 0, 6) });
+        body.Children.Add(new System.Windows.Controls.TextBlock { Text = "New area", Foreground = R<Brush>("Text3"), FontSize = 12, Margin = new Thickness(0, 16, 0, 6) });
         // Fill follows the option order: 0 Transparent, 1 Background color, 2 White, 3 Black; 0
         // matches the initial selection passed to SegGroup.
         int fill = 0;
-        var fillSeg = SegGroup([(("Transparent"), null), (("Background color"), null), (("White"), null), (("Black"), null)], 0, i => fill = i);
-        fillSeg.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+        var fillSeg = SegGroup([("Transparent", null), ("Background color", null), ("White", null), ("Black", null)], 0, i => fill = i);
+        fillSeg.HorizontalAlignment = HorizontalAlignment.Left;
         body.Children.Add(fillSeg);
 
         d.Body = body;

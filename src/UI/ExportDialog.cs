@@ -11,7 +11,6 @@ using System.Linq;
 using System.Windows;
 using IxtaTor.Core;
 using static IxtaTor.UI.UIx;
-using WColor = System.Windows.Media.Color;
 
 namespace IxtaTor.UI;
 
@@ -62,7 +61,7 @@ public static class ExportDialog
         var dims = Label("", 12, "Text2");
         // Initial index 0 selects PNG, which matches opt.Format, and the quality row starts hidden
         // to fit.
-        var seg = SegGroup(formats.Select(f => (((object)f), (string?)null)), 0, i =>
+        var seg = SegGroup(formats.Select(f => ((object)f, (string?)null)), 0, i =>
         {
             opt.Format = formats[i];
             if (qualityRow != null) qualityRow.Visibility = opt.Format == "JPG" ? Visibility.Visible : Visibility.Collapsed;
@@ -70,7 +69,7 @@ public static class ExportDialog
             if (noteText != null) noteText.Text = opt.Format == "PSD" ? "PSD keeps every layer, mask, adjustment layer, blend mode and group — Photoshop opens it fully editable." : "Layers are flattened. JPG and BMP fill transparency with white. To keep layers, choose PSD or use File ▸ Save (.skyphoto).";
         });
         seg.Margin = new Thickness(0, 6, 0, 18);
-        seg.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+        seg.HorizontalAlignment = HorizontalAlignment.Left;
         right.Children.Add(seg);
 
         void UpdateDims()

@@ -48,7 +48,7 @@ public sealed class HistogramView : FrameworkElement
     {
         // The bottom 18 px are kept free for the info text.
         double w = ActualWidth, h = ActualHeight - 18;
-        dc.DrawRoundedRectangle(R<System.Windows.Media.Brush>("Bg0"), null, new Rect(0, 0, w, h), 10, 10);
+        dc.DrawRoundedRectangle(R<Brush>("Bg0"), null, new Rect(0, 0, w, h), 10, 10);
         // The peak comes from bins 2..253 only, so spikes at pure black or white do not flatten
         // the curves; those bins are clipped at the top by Math.Min.
         double max = 1; for (int i = 2; i < 254; i++) max = Math.Max(max, Math.Max(_l[i], Math.Max(_r[i], Math.Max(_g[i], _b[i]))));
@@ -73,7 +73,7 @@ public sealed class HistogramView : FrameworkElement
         Plot(_g, Color.FromArgb(90, 80, 230, 120));
         Plot(_b, Color.FromArgb(90, 90, 140, 255));
         Plot(_l, Color.FromArgb(70, 255, 255, 255));
-        var ft = new FormattedText(_info, System.Globalization.CultureInfo.CurrentUICulture, FlowDirection.LeftToRight, new Typeface("Segoe UI"), 10.5, R<System.Windows.Media.Brush>("Text3"), 1.0);
+        var ft = new FormattedText(_info, System.Globalization.CultureInfo.CurrentUICulture, FlowDirection.LeftToRight, new Typeface("Segoe UI"), 10.5, R<Brush>("Text3"), 1.0);
         dc.DrawText(ft, new Point(2, h + 4));
     }
 }

@@ -72,7 +72,7 @@ public sealed class HomeView : Grid
         // to the bottom below share the rest of the DockPanel.
         DockPanel.SetDock(panel, Dock.Top);
         var brand = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(4, 0, 0, 26) };
-        brand.Children.Add(new System.Windows.Controls.Image { Source = new BitmapImage(new Uri("pack://application:,,,/Assets/logo.png")), Width = 40, Height = 40 });
+        brand.Children.Add(new Image { Source = new BitmapImage(new Uri("pack://application:,,,/Assets/logo.png")), Width = 40, Height = 40 });
         var brandText = new StackPanel { Margin = new Thickness(12, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
         brandText.Children.Add(new TextBlock { Text = "Sky Photo", FontFamily = R<FontFamily>("DisplayFont"), FontSize = 19, FontWeight = FontWeights.SemiBold, Foreground = R<Brush>("Text") });
         brandText.Children.Add(new TextBlock { Text = "IxtaTor", FontSize = 11.5, Foreground = R<Brush>("Text3") });

@@ -29,13 +29,13 @@ public static class InfoDialogs
         foreach (var (k, v) in all)
         {
             var row = new System.Windows.Controls.DockPanel { Margin = new Thickness(0, 0, 18, 8) };
-            var chip = new System.Windows.Controls.Border { Background = R<System.Windows.Media.Brush>("Bg3"), CornerRadius = new CornerRadius(6), Padding = new Thickness(8, 3, 8, 3), BorderBrush = R<System.Windows.Media.Brush>("Line2"), BorderThickness = new Thickness(1),
-                Child = new System.Windows.Controls.TextBlock { Text = k, FontSize = 11.5, Foreground = R<System.Windows.Media.Brush>("Text") } };
+            var chip = new System.Windows.Controls.Border { Background = R<Brush>("Bg3"), CornerRadius = new CornerRadius(6), Padding = new Thickness(8, 3, 8, 3), BorderBrush = R<Brush>("Line2"), BorderThickness = new Thickness(1),
+                Child = new System.Windows.Controls.TextBlock { Text = k, FontSize = 11.5, Foreground = R<Brush>("Text") } };
             // A DockPanel lets its last child fill the space left over, so the key chip is docked
             // right and added first, and the description added after it takes the rest of the row.
             System.Windows.Controls.DockPanel.SetDock(chip, System.Windows.Controls.Dock.Right);
             row.Children.Add(chip);
-            row.Children.Add(new System.Windows.Controls.TextBlock { Text = v, Foreground = R<System.Windows.Media.Brush>("Text2"), FontSize = 12.5, VerticalAlignment = VerticalAlignment.Center });
+            row.Children.Add(new System.Windows.Controls.TextBlock { Text = v, Foreground = R<Brush>("Text2"), FontSize = 12.5, VerticalAlignment = VerticalAlignment.Center });
             grid.Children.Add(row);
         }
         // MaxHeight caps the list at 520 px and lets it scroll, so the long table does not stretch
@@ -51,15 +51,15 @@ public static class InfoDialogs
     {
         // A null subtitle is passed because the body itself shows the name and version.
         var d = new SkyDialog(owner, "About", null);
-        var body = new System.Windows.Controls.StackPanel { Width = 380, HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
+        var body = new System.Windows.Controls.StackPanel { Width = 380, HorizontalAlignment = HorizontalAlignment.Center };
         // The pack URI loads the logo from the application's own resources instead of a file on
         // disk.
         var logo = new System.Windows.Controls.Image { Source = new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/Assets/logo.png")), Width = 88, Height = 88, Margin = new Thickness(0, 4, 0, 14) };
         body.Children.Add(logo);
-        body.Children.Add(new System.Windows.Controls.TextBlock { Text = "IxtaTor", Style = R<Style>("H1"), HorizontalAlignment = System.Windows.HorizontalAlignment.Center, FontSize = 26 });
-        body.Children.Add(new System.Windows.Controls.TextBlock { Text = "Sky Photo editor · version 1.1.0", Foreground = R<System.Windows.Media.Brush>("Text3"), HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Margin = new Thickness(0, 4, 0, 16) });
-        body.Children.Add(new System.Windows.Controls.TextBlock { Text = "A fast, layered photo editor with 28 tools, layer masks, adjustment layers, clipping masks, editable text, content-aware healing, 23 blend modes and full Photoshop PSD open/save — built natively for Windows in C# / WPF.", TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center, Foreground = R<System.Windows.Media.Brush>("Text2"), FontSize = 12.5, LineHeight = 19 });
-        body.Children.Add(new System.Windows.Controls.TextBlock { Text = "© 2026 Sky", Foreground = R<System.Windows.Media.Brush>("Text3"), HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Margin = new Thickness(0, 16, 0, 0), FontSize = 11.5 });
+        body.Children.Add(new System.Windows.Controls.TextBlock { Text = "IxtaTor", Style = R<Style>("H1"), HorizontalAlignment = HorizontalAlignment.Center, FontSize = 26 });
+        body.Children.Add(new System.Windows.Controls.TextBlock { Text = "Sky Photo editor · version 1.1.0", Foreground = R<Brush>("Text3"), HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 4, 0, 16) });
+        body.Children.Add(new System.Windows.Controls.TextBlock { Text = "A fast, layered photo editor with 28 tools, layer masks, adjustment layers, clipping masks, editable text, content-aware healing, 23 blend modes and full Photoshop PSD open/save — built natively for Windows in C# / WPF.", TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center, Foreground = R<Brush>("Text2"), FontSize = 12.5, LineHeight = 19 });
+        body.Children.Add(new System.Windows.Controls.TextBlock { Text = "© 2026 Sky", Foreground = R<Brush>("Text3"), HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 16, 0, 0), FontSize = 11.5 });
         d.Body = body;
         d.AddButton("Close", true, () => d.DialogResult = true);
         d.ShowDialog();

@@ -193,7 +193,7 @@ public sealed class AdjustContext
     /// <summary>
     /// Values keyed by AdjustParam.Key.
     /// </summary>
-    public System.Collections.Generic.Dictionary<string, double> V = new();
+    public Dictionary<string, double> V = new();
     /// <summary>
     /// Missing keys read as 0 instead of throwing, so an unset check reads as false.
     /// </summary>

@@ -244,7 +244,7 @@ namespace IxtaTor.UI
                 VerticalAlignment = VerticalAlignment.Center, Tag = tb
             };
             // Placement below the button is set before IsOpen so the menu opens in that position.
-            btn.Click += (_, _) => { var m = build(); m.PlacementTarget = btn; m.Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom; m.IsOpen = true; };
+            btn.Click += (_, _) => { var m = build(); m.PlacementTarget = btn; m.Placement = PlacementMode.Bottom; m.IsOpen = true; };
             return btn;
         }
 
@@ -279,7 +279,7 @@ namespace IxtaTor.UI
             uint a = dark ? 0xFF2A2E38u : 0xFFFFFFFFu, b = dark ? 0xFF20232Bu : 0xFFD4D8DFu;
             px[0] = a; px[1] = b; px[2] = b; px[3] = a;
             // The stride of 8 bytes is 2 pixels × 4 bytes per pixel.
-            var bmp = BitmapSource.Create(2, 2, 96, 96, System.Windows.Media.PixelFormats.Bgra32, null, px, 8);
+            var bmp = BitmapSource.Create(2, 2, 96, 96, PixelFormats.Bgra32, null, px, 8);
             bmp.Freeze();
             // An absolute viewport of cell*2 stretches each source pixel to cell×cell units, so
             // cell 8 gives a 16×16 tile with 8-unit squares.
