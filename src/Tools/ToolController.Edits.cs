@@ -19,7 +19,7 @@ public sealed partial class ToolController
     // ---------------- free transform ----------------
 
     /// <summary>
-    /// The dragged handle (0-7, see H), or -1 to move the box, or -2 to rotate it; with the session
+    /// The dragged handle (0-7, see HandleSides), or -1 to move the box, or -2 to rotate it; with the session
     /// values at the press.
     /// </summary>
     int _handle;
@@ -102,7 +102,7 @@ public sealed partial class ToolController
         // Scaling works in the box's own frame (its rotation undone about the centre), where the
         // handle opposite the dragged one stays put. Example: dragging the right edge of a box 100
         // wide to 50 px right of its centre gives an anchor at -50 and Sx = (50 + 50) / 100 = 1.
-        var (hx, hy) = H[_handle];
+        var (hx, hy) = HandleSides[_handle];
         var rot = Matrix.Identity; rot.Rotate(-_a0);
         Vector m = rot.Transform(p - c);
         double w = x.Bounds.Width, h = x.Bounds.Height;
@@ -150,7 +150,7 @@ public sealed partial class ToolController
     {
         var r0 = _crop0;
         if (_handle < 0) { _crop = Rect.Offset(r0, p - _down); return; }
-        var (hx, hy) = H[_handle];
+        var (hx, hy) = HandleSides[_handle];
         double l = r0.Left, t = r0.Top, r = r0.Right, b = r0.Bottom;
         if (hx < 0) l = p.X; else if (hx > 0) r = p.X;
         if (hy < 0) t = p.Y; else if (hy > 0) b = p.Y;

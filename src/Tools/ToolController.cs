@@ -366,7 +366,7 @@ public sealed partial class ToolController
     /// Which side each handle sits on: the four corners clockwise from top-left, then the middles
     /// of the top, right, bottom and left edges.
     /// </summary>
-    static readonly (int X, int Y)[] H = { (-1, -1), (1, -1), (1, 1), (-1, 1), (0, -1), (1, 0), (0, 1), (-1, 0) };
+    static readonly (int X, int Y)[] HandleSides = { (-1, -1), (1, -1), (1, 1), (-1, 1), (0, -1), (1, 0), (0, 1), (-1, 0) };
 
     static Point Mid(Point a, Point b) => new((a.X + b.X) / 2, (a.Y + b.Y) / 2);
     static Point[] HandlePoints(Point[] c) => [c[0], c[1], c[2], c[3], Mid(c[0], c[1]), Mid(c[1], c[2]), Mid(c[2], c[3]), Mid(c[3], c[0])];
@@ -374,9 +374,9 @@ public sealed partial class ToolController
     Point[] Screen(Point[] docPts) => docPts.Select(Canvas.ToScreen).ToArray();
     /// <summary>The handle within 7 screen pixels of s, or -1.</summary>
     static int HitHandle(Point[] corners, Point s) => Array.FindIndex(HandlePoints(corners), h => (h - s).Length <= 7);
-    static Cursor SizeCursor(int i) => (H[i].X * H[i].Y) switch
+    static Cursor SizeCursor(int i) => (HandleSides[i].X * HandleSides[i].Y) switch
     {
-        1 => Cursors.SizeNWSE, -1 => Cursors.SizeNESW, _ => H[i].X == 0 ? Cursors.SizeNS : Cursors.SizeWE,
+        1 => Cursors.SizeNWSE, -1 => Cursors.SizeNESW, _ => HandleSides[i].X == 0 ? Cursors.SizeNS : Cursors.SizeWE,
     };
 
     // ---------------- selections ----------------

@@ -209,17 +209,17 @@ public sealed class TransformSession
         {
             // Where the transformed mask has no coverage, it falls back to the mask's edge value.
             byte fill = Masks.EdgeValue(Layer.Mask, _w, _h);
-            uint[] mm = Transforms.Affine(Layer.Mask, _w, _h, outM, _w, _h);
-            var nm = new uint[mm.Length];
-            Parallel.For(0, mm.Length, i =>
+            uint[] movedMask = Transforms.Affine(Layer.Mask, _w, _h, outM, _w, _h);
+            var newMask = new uint[movedMask.Length];
+            Parallel.For(0, movedMask.Length, i =>
             {
-                int a = Px.A(mm[i]);
+                int a = Px.A(movedMask[i]);
                 // Uncovered areas blend toward fill. Example: fill 255, a=128 and mask value 0
                 // give (0+255*127)/255=127.
-                int v = (Masks.Value(mm[i]) * a + fill * (255 - a)) / 255;
-                nm[i] = Masks.Gray((byte)v);
+                int v = (Masks.Value(movedMask[i]) * a + fill * (255 - a)) / 255;
+                newMask[i] = Masks.Gray((byte)v);
             });
-            Layer.SetMask(nm);
+            Layer.SetMask(newMask);
         }
         if (HadSelection && doc.Selection != null)
         {
@@ -230,10 +230,10 @@ public sealed class TransformSession
             // The selection value rides in the top byte, so the same resampling that moves pixels
             // also moves the selection.
             for (int i = 0; i < field.Length; i++) field[i] = (uint)sel[i] << 24 | 0x00FFFFFF;
-            uint[] sm = Transforms.Affine(field, _w, _h, outM, _w, _h);
-            var ns = new byte[sel.Length];
-            for (int i = 0; i < ns.Length; i++) ns[i] = (byte)(sm[i] >> 24);
-            doc.SetSelection(ns);
+            uint[] movedSel = Transforms.Affine(field, _w, _h, outM, _w, _h);
+            var newSel = new byte[sel.Length];
+            for (int i = 0; i < newSel.Length; i++) newSel[i] = (byte)(movedSel[i] >> 24);
+            doc.SetSelection(newSel);
         }
         // Rendering and thumbnails are refreshed before the undo step, which pairs the Begin-time
         // snapshot with the new state.

@@ -176,7 +176,7 @@ public static class AdjustDialog
             timer.Stop();
             // Each tick takes a new number; a render that finishes after a newer tick, or after
             // the dialog is hidden, is dropped.
-            int my = ++version;
+            int thisVersion = ++version;
             if (!preview)
             {
                 layer.SetTarget(original, false);
@@ -193,7 +193,7 @@ public static class AdjustDialog
             // status line and leaves the last preview in place.
             try { r = await Task.Run(() => Filters.Masked(original, fn(snapshot, original, w, h), sel)); }
             catch (Exception ex) { status.Text = "Error: " + ex.Message; return; }
-            if (my != version || !d.IsVisible) return;
+            if (thisVersion != version || !d.IsVisible) return;
             layer.SetTarget(r, true);
             doc.RenderAll();
             status.Text = "";

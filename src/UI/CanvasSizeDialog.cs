@@ -28,17 +28,17 @@ public static class CanvasSizeDialog
         grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition());
         grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(12) });
         grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition());
-        var a = new System.Windows.Controls.StackPanel();
-        a.Children.Add(Label("Width (px)"));
+        var leftCol = new System.Windows.Controls.StackPanel();
+        leftCol.Children.Add(Label("Width (px)"));
         wb.Margin = new Thickness(0, 6, 0, 0);
-        a.Children.Add(wb);
-        var b = new System.Windows.Controls.StackPanel();
-        b.Children.Add(Label("Height (px)"));
+        leftCol.Children.Add(wb);
+        var rightCol = new System.Windows.Controls.StackPanel();
+        rightCol.Children.Add(Label("Height (px)"));
         hb.Margin = new Thickness(0, 6, 0, 0);
-        b.Children.Add(hb);
-        System.Windows.Controls.Grid.SetColumn(b, 2);
-        grid.Children.Add(a);
-        grid.Children.Add(b);
+        rightCol.Children.Add(hb);
+        System.Windows.Controls.Grid.SetColumn(rightCol, 2);
+        grid.Children.Add(leftCol);
+        grid.Children.Add(rightCol);
         body.Children.Add(grid);
 
         body.Children.Add(new System.Windows.Controls.TextBlock { Text = "Anchor", Foreground = R<Brush>("Text3"), FontSize = 12, Margin = new Thickness(0, 16, 0, 6) });
@@ -47,19 +47,19 @@ public static class CanvasSizeDialog
         int ax = 1, ay = 1;
         var anchorGrid = new UniformGrid { Rows = 3, Columns = 3, Width = 114, Height = 114, HorizontalAlignment = HorizontalAlignment.Left };
         var anchors = new List<ToggleButton>();
-        for (int yy = 0; yy < 3; yy++)
-            for (int xx = 0; xx < 3; xx++)
+        for (int row = 0; row < 3; row++)
+            for (int col = 0; col < 3; col++)
             {
-                // A for loop has one xx and one yy shared by every pass, so without these copies
+                // A for loop has one col and one row shared by every pass, so without these copies
                 // every handler would see 3,3; each copy pins its own cell.
-                int xx_ = xx, yy_ = yy;
+                int cellCol = col, cellRow = row;
                 var btn = new ToggleButton { Style = R<Style>("Secondary"), Margin = new Thickness(2), Padding = new Thickness(0),
-                    IsChecked = xx == 1 && yy == 1,
+                    IsChecked = col == 1 && row == 1,
                     Content = new System.Windows.Shapes.Ellipse { Width = 8, Height = 8, Fill = R<Brush>("Text2") } };
                 // A ToggleButton flips itself before Click fires, so clicking the checked cell
                 // would uncheck it; this loop re-checks the clicked button and clears the rest,
                 // which keeps exactly one checked.
-                btn.Click += (_, _) => { foreach (var o in anchors) o.IsChecked = o == btn; ax = xx_; ay = yy_; };
+                btn.Click += (_, _) => { foreach (var o in anchors) o.IsChecked = o == btn; ax = cellCol; ay = cellRow; };
                 anchors.Add(btn);
                 anchorGrid.Children.Add(btn);
             }
@@ -80,9 +80,9 @@ public static class CanvasSizeDialog
         {
             // Both boxes must parse and lie in 1..20000; for example "0" or "25000" shows the
             // alert and leaves res null.
-            if (int.TryParse(wb.Text, out int W) && int.TryParse(hb.Text, out int H) && W > 0 && H > 0 && W <= 20000 && H <= 20000)
+            if (int.TryParse(wb.Text, out int nw) && int.TryParse(hb.Text, out int nh) && nw > 0 && nh > 0 && nw <= 20000 && nh <= 20000)
             {
-                res = (W, H, ax, ay, fill);
+                res = (nw, nh, ax, ay, fill);
                 d.DialogResult = true;
             }
             else SkyDialog.Alert(d, "Invalid size", "Enter a size between 1 and 20000 pixels.");

@@ -75,7 +75,7 @@ public sealed class CanvasView : FrameworkElement
         // Below 1 the fitted zoom is kept. Above 1 it is floored to a whole number and capped at
         // 4, so a fit of 2.7 shows at 2 and 7.5 at 4. The 80 subtracted above leaves a 40-pixel
         // margin on each side.
-        z = Math.Clamp(z, 0.01, 1.0 * Math.Max(1, Math.Floor(z))); if (z > 1) z = Math.Min(z, 4);
+        z = Math.Clamp(z, 0.01, Math.Max(1, Math.Floor(z))); if (z > 1) z = Math.Min(z, 4);
         SetView(z, new Vector((ActualWidth - _doc.Width * z) / 2, (ActualHeight - _doc.Height * z) / 2));
         // After this, resizes shift the view instead of refitting.
         _doc.ViewInitialized = true;
@@ -123,7 +123,7 @@ public sealed class CanvasView : FrameworkElement
             // Half the change in size is added to the pan, so the image keeps its place relative
             // to the center.
             var d = new Vector((sizeInfo.NewSize.Width - sizeInfo.PreviousSize.Width) / 2, (sizeInfo.NewSize.Height - sizeInfo.PreviousSize.Height) / 2);
-            SetView(Zoom, Pan + new Vector(d.X, d.Y));
+            SetView(Zoom, Pan + d);
         }
         ViewChanged?.Invoke();
     }
@@ -165,7 +165,7 @@ public sealed class CanvasView : FrameworkElement
         if (_doc.SelectionOutline != null)
         {
             var xfm = View;
-            if (xf != null && xf.HadSelection) { var mm = xf.M; mm.Append(View); xfm = mm; }
+            if (xf != null && xf.HadSelection) { xfm = xf.M; xfm.Append(View); }
             // The pen is divided by the average scale so the line stays about one screen pixel
             // wide. At zoom 4 the determinant is 16, so the pen is 0.25 image units.
             double adet = Math.Sqrt(Math.Abs(xfm.Determinant));
@@ -216,7 +216,7 @@ public sealed class CanvasView : FrameworkElement
         if (e.ChangedButton == MouseButton.Left && Ctl.Tool == Tool.Zoom && Ctl.Xf == null)
         {
             // Alt zooms out, otherwise zooms in, around the click.
-            ZoomStep(Keyboard.Modifiers.HasFlag(ModifierKeys.Alt) == false, p); e.Handled = true; return;
+            ZoomStep(!Keyboard.Modifiers.HasFlag(ModifierKeys.Alt), p); e.Handled = true; return;
         }
         if (e.ChangedButton == MouseButton.Left)
         {

@@ -187,11 +187,11 @@ public sealed class HomeView : Grid
                 CornerRadius = new CornerRadius(18), BorderBrush = R<Brush>("Line2"), BorderThickness = new Thickness(1.5),
                 Padding = new Thickness(30), Background = R<Brush>("Bg1"), Margin = new Thickness(0, 0, 20, 0)
             };
-            var ei = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center };
-            ei.Children.Add(new Ico("image", 40) { Foreground = R<Brush>("Text3"), Thickness = 1.3, HorizontalAlignment = HorizontalAlignment.Center });
-            ei.Children.Add(new TextBlock { Text = "No recent files yet", Style = R<Style>("H2"), FontSize = 15, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 12, 0, 4) });
-            ei.Children.Add(new TextBlock { Text = "Files you open or save will show up here with a preview.", Foreground = R<Brush>("Text3"), HorizontalAlignment = HorizontalAlignment.Center });
-            empty.Child = ei;
+            var emptyContent = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center };
+            emptyContent.Children.Add(new Ico("image", 40) { Foreground = R<Brush>("Text3"), Thickness = 1.3, HorizontalAlignment = HorizontalAlignment.Center });
+            emptyContent.Children.Add(new TextBlock { Text = "No recent files yet", Style = R<Style>("H2"), FontSize = 15, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 12, 0, 4) });
+            emptyContent.Children.Add(new TextBlock { Text = "Files you open or save will show up here with a preview.", Foreground = R<Brush>("Text3"), HorizontalAlignment = HorizontalAlignment.Center });
+            empty.Child = emptyContent;
             _main.Children.Add(empty);
             // The placeholder takes the place of the file list, so nothing further is built.
             return;

@@ -46,25 +46,25 @@ public static class ImageSizeDialog
         body.Children.Add(current);
 
         // updating flag avoids feedback loops between the three fields
-        bool upd = false;
+        bool updating = false;
         // Unparsable text, such as an empty or half-typed entry, leaves the other fields as they
         // are.
         wb.TextChanged += (_, _) =>
         {
-            if (upd || !int.TryParse(wb.Text, out int nw)) return;
-            upd = true;
+            if (updating || !int.TryParse(wb.Text, out int nw)) return;
+            updating = true;
             // With the link on, height follows the original ratio, e.g. w0 1000, h0 500, typing
             // 300 gives 150; it never drops below 1.
             if (link.IsChecked == true) hb.Text = Math.Max(1, (int)Math.Round(nw * (double)h0 / w0)).ToString();
             // Percent follows width even when unlinked, with at most one decimal and invariant
             // formatting so the percent handler could parse it back.
             pb.Text = (nw * 100.0 / w0).ToString("0.#", System.Globalization.CultureInfo.InvariantCulture);
-            upd = false;
+            updating = false;
         };
         hb.TextChanged += (_, _) =>
         {
-            if (upd || !int.TryParse(hb.Text, out int nh)) return;
-            upd = true;
+            if (updating || !int.TryParse(hb.Text, out int nh)) return;
+            updating = true;
             // Unlike the width handler, percent is only updated here when linked, since it tracks
             // width.
             if (link.IsChecked == true)
@@ -72,19 +72,19 @@ public static class ImageSizeDialog
                 wb.Text = Math.Max(1, (int)Math.Round(nh * (double)w0 / h0)).ToString();
                 pb.Text = (nh * 100.0 / h0).ToString("0.#", System.Globalization.CultureInfo.InvariantCulture);
             }
-            upd = false;
+            updating = false;
         };
         pb.TextChanged += (_, _) =>
         {
             // Invariant parsing means a period is the decimal separator; zero or negative percents
             // are ignored.
-            if (upd || !double.TryParse(pb.Text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double p) || p <= 0) return;
-            upd = true;
+            if (updating || !double.TryParse(pb.Text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double p) || p <= 0) return;
+            updating = true;
             // Percent always sets both sides, whatever the link, e.g. 50% of 1000×500 gives
             // 500×250, each at least 1.
             wb.Text = Math.Max(1, (int)Math.Round(w0 * p / 100.0)).ToString();
             hb.Text = Math.Max(1, (int)Math.Round(h0 * p / 100.0)).ToString();
-            upd = false;
+            updating = false;
         };
 
         d.Body = body;

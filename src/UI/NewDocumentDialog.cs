@@ -62,11 +62,11 @@ public static class NewDocumentDialog
         var dims = new Grid();
         dims.ColumnDefinitions.Add(new ColumnDefinition()); dims.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(12) });
         dims.ColumnDefinitions.Add(new ColumnDefinition());
-        var c1 = new StackPanel(); c1.Children.Add(UIx.Label("Width (px)", 12, "Text3"));
-        wbox.Margin = new Thickness(0, 6, 0, 0); c1.Children.Add(wbox);
-        var c2 = new StackPanel(); c2.Children.Add(UIx.Label("Height (px)", 12, "Text3"));
-        hbox.Margin = new Thickness(0, 6, 0, 0); c2.Children.Add(hbox); Grid.SetColumn(c2, 2);
-        dims.Children.Add(c1); dims.Children.Add(c2);
+        var leftCol = new StackPanel(); leftCol.Children.Add(UIx.Label("Width (px)", 12, "Text3"));
+        wbox.Margin = new Thickness(0, 6, 0, 0); leftCol.Children.Add(wbox);
+        var rightCol = new StackPanel(); rightCol.Children.Add(UIx.Label("Height (px)", 12, "Text3"));
+        hbox.Margin = new Thickness(0, 6, 0, 0); rightCol.Children.Add(hbox); Grid.SetColumn(rightCol, 2);
+        dims.Children.Add(leftCol); dims.Children.Add(rightCol);
         right.Children.Add(dims);
 
         // preview + dims label

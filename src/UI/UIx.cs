@@ -74,7 +74,7 @@ namespace IxtaTor.UI
                     if (toDisplay(1) != 1 || toDisplay(0) != 0)
                     {
                         // inverse transform: find nearest raw by sampling
-                        double best = min, bd = double.MaxValue;
+                        double best = min, bestDist = double.MaxValue;
                         // The transform is never inverted directly; 401 evenly spaced raw values
                         // are sampled and the one whose display is closest wins, for example min
                         // 0, max 1, v=>v*100 and input 37 gives step 0.0025 and raw 0.37.
@@ -82,7 +82,7 @@ namespace IxtaTor.UI
                         {
                             double r = min + (max - min) * i / 400.0;
                             double d = Math.Abs(toDisplay(r) - dv);
-                            if (d < bd) { bd = d; best = r; }
+                            if (d < bestDist) { bestDist = d; best = r; }
                         }
                         raw = best;
                     }
@@ -147,9 +147,9 @@ namespace IxtaTor.UI
             Grid.SetRow(s, 1); Grid.SetColumnSpan(s, 2);
             grid.Children.Add(s);
 
-            bool upd = false;
+            bool updating = false;
             // The box shows the plain value here, with no display transform.
-            s.ValueChanged += (_, e) => { if (upd) return; upd = true; box.Text = Fmt(e.NewValue, decimals) + suffix; upd = false; onChange(e.NewValue); };
+            s.ValueChanged += (_, e) => { if (updating) return; updating = true; box.Text = Fmt(e.NewValue, decimals) + suffix; updating = false; onChange(e.NewValue); };
             void Commit()
             {
                 var t = (string.IsNullOrEmpty(suffix) ? box.Text : box.Text.Replace(suffix, "")).Trim();
